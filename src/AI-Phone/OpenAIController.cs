@@ -1,0 +1,543 @@
+using OpenAI;
+using OpenAI.Chat;
+using OpenAI.Assistants;
+using OpenAI.Models;
+using OpenAI.Audio;
+using OpenAI.Embeddings;
+
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+using System.Net;
+using System.Net.Http;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace AI_Phone
+{
+    public class OpenAIController
+    {
+        public JObject knowledgeJson;
+        public OpenAIClient openAIClient;
+        public int assistantTimeout = 10000;
+        public string assistantThreadId = "";
+        public List<Message> chatMessages = new List<Message>();
+
+        public OpenAIController(string apiKey)
+        {
+            openAIClient = new OpenAIClient(new OpenAIAuthentication(apiKey, "", null));
+        }
+
+        public async Task Init()
+        {
+            if (Config.answerType != Config.AnswerTypes.LLM)
+            {
+                return;
+            }
+            if (Config.useAssistant)
+            {
+                await LoadAssistant();
+            }
+            else
+            {
+                await LoadKnowledge();
+            }
+        }
+
+        public async Task LoadAssistant()
+        {
+        }
+
+        public async Task LoadKnowledge()
+        {
+            Logging.Log("Loading knowledge file ...", LogType.System);
+            await Task.Delay(300);
+            string defaultKnowlegdgeText = "{\"items\":[]}";
+            string path = Path.Combine(Tools.applicationInstallPath, "knowledge/knowledge_content.json");
+            if (File.Exists(path))
+            {
+                knowledgeJson = JObject.Parse(File.ReadAllText(path));
+            } else
+            {
+                knowledgeJson = JObject.Parse(defaultKnowlegdgeText);
+            }
+            Logging.Log("Knowledge file loaded", LogType.System);
+        }
+
+        public bool UseKnowledge()
+        {
+            if (Config.answerType != Config.AnswerTypes.LLM)
+            {
+                return false;
+            }
+            if (knowledgeJson == null || knowledgeJson["items"] == null)
+            {
+                return false;
+            }
+            if (((JArray)knowledgeJson["items"]).Count <= 0)
+            {
+                return false;
+            }
+            if (((JArray)knowledgeJson["items"])[0]["content"] == null)
+            {
+                return false;
+            }
+            if (((JArray)knowledgeJson["items"])[0]["embedding"] == null)
+            {
+                return false;
+            }
+            return true;
+        }
+
+        public bool UseAssistant()
+        {
+            if (Config.answerType != Config.AnswerTypes.LLM)
+            {
+                return false;
+            }
+            return Config.useAssistant;
+        }
+
+        public async Task<string> AddKnowledge(string text)
+        {
+            var embeddingIn = await CreateEmbeddings(text);
+            double[] embedding = embeddingIn;
+            if (embedding.Length == 1536)
+            {
+                double highestV = float.MinValue;
+                var res = JObject.Parse("{}");
+                foreach (var item in knowledgeJson["items"])
+                {
+                    var embedding_i = JArray.Parse(item["embedding"].ToString());
+                    var embedding_i2 = embedding_i.ToObject<double[]>();
+                    double similarity = Tools.CalculateSimilarity(embedding, embedding_i2);
+                    if (similarity > highestV)
+                    {
+                        highestV = similarity;
+                        res = (JObject)item["content"];
+                    }
+                }
+                text = text + "\n" + "Informationen zu der Antwort, kannst du hier finden: " + res.ToString();
+            }
+            return text;
+        }
+
+        // Run an Assistant:
+        public async Task<string> AskAssistant(string text, string assistantDescription)
+        {
+            Logging.Log("AskAssistant ...", LogType.System);
+            Config.assistantId = Tools.GetPrefs("AssistantId", Config.assistantId);
+            var answer = "";
+            try
+            {
+                if (assistantThreadId == "")
+                {
+                    Logging.Log("CreateThreadAsync ...", LogType.Info);
+                    var threadJson = await CreateThreadAsync(text);
+                    var threadValue = JObject.Parse(threadJson);
+                    if (threadValue.ContainsKey("id"))
+                    {
+                        assistantThreadId = threadValue["id"].ToString();
+                        Logging.Log("ThreadId: " + assistantThreadId, LogType.Info);
+                    } else
+                    {
+                        Logging.Log("No threadId", LogType.Info); 
+                        return "";
+                    }
+                }
+
+                Logging.Log("CreateMessageAsync ...", LogType.Info);
+                var messageJson = await CreateMessageAsync(text, assistantThreadId);
+                var messageValue = JObject.Parse(messageJson);
+                if (messageValue.ContainsKey("id"))
+                {
+                    Logging.Log("MessageId: " + messageValue["id"].ToString(), LogType.Info);
+                }
+                else
+                {
+                    Logging.Log("No messageId", LogType.Info);
+                    return "";
+                }
+
+                Logging.Log("CreateRunAsync ...", LogType.Info);
+                var runJson = await CreateRunAsync(assistantThreadId);
+                var runValue = JObject.Parse(runJson);
+                string runId = "";
+                if (runValue.ContainsKey("id"))
+                {
+                    runId = runValue["id"].ToString();
+                    Logging.Log("RunId: " + runId, LogType.Info);
+                }
+                else
+                {
+                    Logging.Log("No runId", LogType.Info);
+                    return "";
+                }
+
+                bool isCompleted = false;
+                int timer = 60000;
+                int retrieveStatusInterval = 2000;
+                while (timer > 0 && !isCompleted)
+                {
+                    await Task.Delay(retrieveStatusInterval);
+                    timer -= retrieveStatusInterval;
+                    var statusJson = await RetrieveRunAsync(assistantThreadId, runId);
+                    var statusValue = JObject.Parse(statusJson);
+                    string status = "";
+                    if (statusValue.ContainsKey("status"))
+                    {
+                        status = statusValue["status"].ToString();
+                    }
+                    else
+                    {
+                        Logging.Log("No status", LogType.Info);
+                        return "";
+                    }
+                    if (status == "completed")
+                    {
+                        isCompleted = true;
+                    }
+                    Logging.Log("Status: " + status, LogType.Info);
+                }
+
+                if (isCompleted)
+                {
+                    Logging.Log("Get response ...", LogType.Info);
+                    var respMessagesJson = await ListMessagesAsync(assistantThreadId);
+                    var respMessageValue = JObject.Parse(respMessagesJson);
+                    if (respMessageValue.ContainsKey("data"))
+                    {
+                        answer = respMessageValue["data"][0]["content"][0]["text"]["value"].ToString();
+                    }
+                    else
+                    {
+                        Logging.Log("No data", LogType.Info);
+                        return "";
+                    }
+                }
+
+                answer = Tools.RemoveBetween(answer, "【", "】");
+                Logging.Log("--------------- Response ---------------", LogType.LLM);
+                Logging.Log(answer, LogType.LLM);
+                Logging.Log("----------------------------------------", LogType.LLM);
+                if (!string.IsNullOrWhiteSpace(answer))
+                {
+                    chatMessages.Add(new Message(Role.Assistant, answer));
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            return answer;
+        }
+
+        public async Task<string> CreateThreadAsync(string text)
+        {
+            var result = "";
+            try
+            {
+                string endpoint = "https://api.openai.com/v1/threads";
+                WebRequest tRequest = WebRequest.Create(endpoint);
+                tRequest.Timeout = assistantTimeout;
+                tRequest.Method = "POST";
+                tRequest.ContentType = "application/json; charset=utf-8";
+                tRequest.Headers["Authorization"] = "Bearer " + openAIClient.OpenAIAuthentication.ApiKey;
+                tRequest.Headers["OpenAI-Beta"] = "assistants=v2";
+                tRequest.PreAuthenticate = true;
+                WebResponse tResponse = tRequest.GetResponse();
+                using (Stream tStream = tResponse.GetResponseStream())
+                {
+                    StreamReader tReader = new StreamReader(tStream, Encoding.UTF8);
+                    result = tReader.ReadToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            return result;
+        }
+
+        public async Task<string> CreateMessageAsync(string text, string threadId)
+        {
+            var result = "";
+            try
+            {
+                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/messages";
+                WebRequest tRequest = WebRequest.Create(endpoint);
+                tRequest.Timeout = assistantTimeout;
+                tRequest.Method = "POST";
+                tRequest.ContentType = "application/json; charset=utf-8";
+                tRequest.Headers["Authorization"] = "Bearer " + openAIClient.OpenAIAuthentication.ApiKey;
+                tRequest.Headers["OpenAI-Beta"] = "assistants=v2";
+                tRequest.PreAuthenticate = true;
+                var body = new JObject();
+                body["role"] = "user";
+                body["content"] = text;
+                using (var sw = new StreamWriter(tRequest.GetRequestStream()))
+                {
+                    string json = body.ToString(Formatting.None);
+                    sw.Write(json);
+                }
+                WebResponse tResponse = tRequest.GetResponse();
+                using (Stream tStream = tResponse.GetResponseStream())
+                {
+                    StreamReader tReader = new StreamReader(tStream, Encoding.UTF8);
+                    result = tReader.ReadToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            return result;
+        }
+
+        public async Task<string> CreateRunAsync(string threadId)
+        {
+            var result = "";
+            try
+            {
+                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/runs";
+                WebRequest tRequest = WebRequest.Create(endpoint);
+                tRequest.Timeout = assistantTimeout;
+                tRequest.Method = "POST";
+                tRequest.ContentType = "application/json; charset=utf-8";
+                tRequest.Headers["Authorization"] = "Bearer " + openAIClient.OpenAIAuthentication.ApiKey;
+                tRequest.Headers["OpenAI-Beta"] = "assistants=v2";
+                tRequest.PreAuthenticate = true;
+                var body = new JObject();
+                body["assistant_id"] = Config.assistantId;
+                using (var sw = new StreamWriter(tRequest.GetRequestStream()))
+                {
+                    string json = body.ToString(Formatting.None);
+                    sw.Write(json);
+                }
+                WebResponse tResponse = tRequest.GetResponse();
+                using (Stream tStream = tResponse.GetResponseStream())
+                {
+                    StreamReader tReader = new StreamReader(tStream, Encoding.UTF8);
+                    result = tReader.ReadToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            return result;
+        }
+
+        public async Task<string> RetrieveRunAsync(string threadId, string runId)
+        {
+            var result = "";
+            try
+            {
+                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/runs/" + runId;
+                WebRequest tRequest = WebRequest.Create(endpoint);
+                tRequest.Timeout = assistantTimeout;
+                tRequest.Method = "GET";
+                tRequest.Headers["Authorization"] = "Bearer " + openAIClient.OpenAIAuthentication.ApiKey;
+                tRequest.Headers["OpenAI-Beta"] = "assistants=v2";
+                tRequest.PreAuthenticate = true;
+                WebResponse tResponse = tRequest.GetResponse();
+                using (Stream tStream = tResponse.GetResponseStream())
+                {
+                    StreamReader tReader = new StreamReader(tStream, Encoding.UTF8);
+                    result = tReader.ReadToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            return result;
+        }
+
+        public async Task<string> ListMessagesAsync(string threadId)
+        {
+            var result = "";
+            try
+            {
+                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/messages";
+                WebRequest tRequest = WebRequest.Create(endpoint);
+                tRequest.Timeout = assistantTimeout;
+                tRequest.Method = "GET";
+                tRequest.ContentType = "application/json; charset=utf-8";
+                tRequest.Headers["Authorization"] = "Bearer " + openAIClient.OpenAIAuthentication.ApiKey;
+                tRequest.Headers["OpenAI-Beta"] = "assistants=v2";
+                tRequest.PreAuthenticate = true;
+                WebResponse tResponse = tRequest.GetResponse();
+                using (Stream tStream = tResponse.GetResponseStream())
+                {
+                    StreamReader tReader = new StreamReader(tStream, Encoding.UTF8);
+                    result = tReader.ReadToEnd();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            return result;
+        }
+
+        public async Task<string> CreatChatCompletion(string text, string assistantDescription, User user)
+        {
+            Logging.Log("CreatChatCompletion ...", LogType.Info);
+            long startTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
+            var answer = "";
+            try
+            {
+                if (chatMessages.Count <= 0)
+                {
+                    chatMessages.Add(new Message(Role.System, ""));
+                }
+                chatMessages[0] = new Message(Role.System, assistantDescription);
+                chatMessages.Add(new Message(Role.User, text));
+
+                var chatModel = GetChatModel(user);
+                Logging.Log("Using ChatModel: " + chatModel, LogType.LLM);
+
+                var chatRequest = new ChatRequest(chatMessages,
+                    model: chatModel
+                    );
+                var result = await openAIClient.ChatEndpoint.GetCompletionAsync(chatRequest);
+                answer = result.FirstChoice;
+                Logging.Log("--------------- Response ---------------", LogType.LLM);
+                Logging.Log(answer, LogType.LLM);
+                Logging.Log("----------------------------------------", LogType.LLM);
+                if (!string.IsNullOrWhiteSpace(answer))
+                {
+                    chatMessages.Add(new Message(Role.Assistant, answer));
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            long stopTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
+            Logging.Log("CreatChatCompletion duration: " + (stopTime - startTime).ToString(), LogType.LLM);
+            return answer;
+        }
+
+        public string GetChatModel(User user)
+        {
+            var chatModel = (string)OpenAI.Models.Model.GPT4;
+            if (user.config != null && user.getConfigValue("ChatModel") != null)
+            {
+                var chatModels = new List<string>
+                {
+                    "gpt-4o",
+                    "gpt-4o-2024-05-13",
+                    "gpt-4-turbo",
+                    "gpt-4-turbo-2024-04-09",
+                    "gpt-4-turbo-preview",
+                    "gpt-4-0125-preview",
+                    "gpt-4-1106-preview",
+                    "gpt-4-vision-preview",
+                    "gpt-4-1106-vision-preview",
+                    "gpt-4",
+                    "gpt-4-0613",
+                    "gpt-4-32k",
+                    "gpt-4-32k-0613",
+                    "gpt-3.5-turbo-0125",
+                    "gpt-3.5-turbo",
+                    "gpt-3.5-turbo-1106",
+                    "gpt-3.5-turbo-instruct",
+                    "gpt-3.5-turbo-16k",
+                    "gpt-3.5-turbo-0613",
+                    "gpt-3.5-turbo-16k-0613"
+                };
+                if (chatModels.Contains(user.getConfigValue("ChatModel")))
+                {
+                    chatModel = user.getConfigValue("ChatModel");
+                }
+            }
+            return chatModel;
+        }
+
+        public async Task<string> ConvertSpeechToText(string path)
+        {
+            if (!File.Exists(path))
+            {
+                Logging.Log("Could not find audio recording file", LogType.Error);
+                return "";
+            }
+            Logging.Log("Convert speech to text ...", LogType.System);
+            long startTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
+            string result = "";
+            result = await ConvertSpeechToTextOnline(path);
+            Logging.Log("--------------- Speech to Text ---------------", LogType.STT);
+            Logging.Log(result, LogType.STT);
+            Logging.Log("----------------------------------------------", LogType.STT);
+            long stopTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
+            Logging.Log("Transcription (STT) duration: " + (stopTime - startTime).ToString() + "ms", LogType.STT);
+            return result;
+        }
+
+        public async Task<string> ConvertSpeechToTextOnline(string path)
+        {
+            var request = new AudioTranscriptionRequest(fullPath: Path.GetFullPath(path), language: "de");
+            return await openAIClient.AudioEndpoint.CreateTranscriptionTextAsync(request);
+        }
+
+        public async Task<string> ConvertTextToSpeech(string text)
+        {
+            var response = await openAIClient.AudioEndpoint.CreateSpeechAsync(new SpeechRequest(text,
+                voice: Config.GetSpeechVoice(), responseFormat: SpeechResponseFormat.MP3),
+                async (chunkCallback) =>
+                {
+                    await Task.CompletedTask;
+                });
+            var buffer = response.ToArray();
+            string filePath = Path.Combine(Tools.applicationDataPath, string.Format("audio/response-{0}.mp3", DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff")));
+            await File.WriteAllBytesAsync(filePath, buffer);
+            return filePath;
+        }
+
+        public async Task ConvertTextToSpeech(string text, string filePath)
+        {
+            var response = await openAIClient.AudioEndpoint.CreateSpeechAsync(new SpeechRequest(text,
+                voice: Config.GetSpeechVoice(), responseFormat: SpeechResponseFormat.MP3),
+                async (chunkCallback) =>
+                {
+                    await Task.CompletedTask;
+                }
+            );
+            var buffer = response.ToArray();
+            await File.WriteAllBytesAsync(filePath, buffer);
+        }
+
+        public async Task<double[]> CreateEmbeddings(string content)
+        {
+            Logging.Log("CreateEmbeddings ...", LogType.System);
+            double[] embedding = new double[0];
+            try
+            {
+                var result = await openAIClient.EmbeddingsEndpoint.CreateEmbeddingAsync(content, OpenAI.Models.Model.Embedding_Ada_002);
+                if (result.Data != null && result.Data.Count > 0 && result.Data[0].Embedding != null)
+                {
+                    embedding = result.Data[0].Embedding.ToArray();
+                }
+            }
+            catch (Exception ex)
+            {
+                Logging.Log(ex.Message, LogType.Error);
+            }
+            Logging.Log("vector length " + embedding.Length.ToString(), LogType.System);
+            return embedding;
+        }
+
+        public void Reset()
+        {
+            chatMessages.Clear();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+public enum Action
+{
+    UserRecognizedText,
+    BotResponseText,
+    TransferCall,
+    MCPCall,
+}

@@ -1,0 +1,1 @@
+namespace PortSIP{public enum RECORD_MODE{RECORD_NONE = 0,RECORD_RECV = 1,RECORD_SEND = 2,RECORD_BOTH = 3}}
