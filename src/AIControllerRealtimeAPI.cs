@@ -1,9 +1,7 @@
-using Google.Protobuf.WellKnownTypes;
 using Newtonsoft.Json.Linq;
 using NAudio.Wave;
 using OpenAI;
 using OpenAI.Chat;
-using PortSIP;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -31,8 +29,6 @@ public class AIControllerRealtimeAPI
     // Settings:
     private bool shouldSendWavFile = false;
     private PhoneAssistantOzekiRealtimeAPI phoneAssistantOzeki;
-	private SessionRealtimeAPI session;
-	private PortSIPLib sdkLib;
 	private int sessionId;
 	private const int MaxOutputQueueSize = 1; // Maximum size of the output queue before sending audio
     private const int OutputChunkDelay = 100; // Delay in milliseconds between sending audio chunks
@@ -74,30 +70,6 @@ public class AIControllerRealtimeAPI
     private int turnCounter = 0;
     private int currentTurnId = 0; // Tracks the currently active turn for multi-turn interactions
     private readonly Dictionary<int, Turn> turns = new Dictionary<int, Turn>();
-    public AIControllerRealtimeAPI(SessionRealtimeAPI session, PortSIPLib sdkLib, string apiKey, string prompt, bool forwardingThroughOpenAITools, bool usingMCP, float temperature, float speedOfSpeach, string transcriptionLanguage)
-	{
-        audioResponseFilePath = System.IO.Path.Combine(Tools.applicationDataPath, audioResponseFileName);
-        this.session = session;
-		this.sdkLib = sdkLib;
-        this.apiKey = apiKey;
-        this.prompt = prompt;
-        this.forwardingThroughOpenAITools = forwardingThroughOpenAITools;
-        this.usingMCP = usingMCP;
-        this.temperature = temperature;
-		this.speedOfSpeach = speedOfSpeach;
-        this.transcriptionLanguage = transcriptionLanguage;
-
-        int chunkS = Config.GetChunkSize();
-        if (chunkS > 0) { chunkSize = chunkS; }
-        Logging.Log("Realtime audio chunkSize: " + chunkSize, LogType.System);
-        int delay = Config.GetChunkSendDelay();
-        if (delay > 0) { chunkSendDelay = delay; Logging.Log("Realtime audio chunkSendDelay: " + chunkSendDelay, session.mSessionId, LogType.System); }
-        shouldSendWavFile = session.user.RealtimeAPIShouldSendWavFile();
-        DeleteGeneratedWavFiles();
-        var model = Config.GetRealtimeChatModel(session.user);
-        modelURI = "wss://api.openai.com/v1/realtime?model=" + model;
-        Logging.Log("Using Realtime ChatModel: " + model, LogType.System);
-    }
 
     public AIControllerRealtimeAPI(PhoneAssistantOzekiRealtimeAPI phoneAssistantOzeki, string apiKey, string prompt, bool forwardingThroughOpenAITools, bool usingMCP, float temperature, float speedOfSpeach, string transcriptionLanguage)
     {
@@ -120,7 +92,7 @@ public class AIControllerRealtimeAPI
         shouldSendWavFile = phoneAssistantOzeki.user.RealtimeAPIShouldSendWavFile();
         DeleteGeneratedWavFiles();
         var model = Config.GetRealtimeChatModel(phoneAssistantOzeki.user);
-        modelURI = "wss://api.openai.com/v1/realtime?model=" + model;
+        modelURI = Config.GetOpenAIURL().Replace("http", "ws") + "/v1/realtime?model=" + model;
         Logging.Log("Using Realtime ChatModel: " + model, LogType.System);
     }
 
@@ -129,11 +101,6 @@ public class AIControllerRealtimeAPI
         this.sessionId = sessionId;
         await StartWebSocketAsync();
 
-        // Needed to request a new pcmstream
-        if (sdkLib != null)
-        {
-            sdkLib.enableSendPcmStreamToRemote(sessionId, true, streamSamplesPerSec);
-        }
         ReceiveMessagesLoop(client);
         SendAudioLoop();
 
@@ -144,11 +111,6 @@ public class AIControllerRealtimeAPI
             {
                 chunkSize = 400;
                 sendThread = new Thread(ProcessAudioLoopOnThreadOzeki);
-            }
-            else
-            {
-                chunkSize = 640;
-                sendThread = new Thread(ProcessAudioLoopOnThread);
             }
             sendThread.Start();
         }
@@ -417,10 +379,6 @@ public class AIControllerRealtimeAPI
             {
                 phoneAssistantOzeki.AddCallLog(t.User, Action.UserRecognizedText);
             }
-            else
-            {
-                session.AddCallLog(t.User, Action.UserRecognizedText);
-            }
             Logging.Log("User: " + t.User, sessionId, LogType.STT);
         }
 
@@ -430,10 +388,6 @@ public class AIControllerRealtimeAPI
             {
                 phoneAssistantOzeki.AddCallLog(action.Text, action.ActionType);
             }
-            else
-            {
-                session.AddCallLog(action.Text, action.ActionType);
-            }
             Logging.Log("Action: " + action.Text, sessionId, LogType.System);
         }
 
@@ -442,10 +396,6 @@ public class AIControllerRealtimeAPI
             if (phoneAssistantOzeki != null)
             {
                 phoneAssistantOzeki.AddCallLog(t.Assistant, Action.BotResponseText);
-            }
-            else
-            {
-                session.AddCallLog(t.Assistant, Action.BotResponseText);
             }
             Logging.Log("Assistant: " + t.Assistant, sessionId, LogType.STT);
         }
@@ -468,10 +418,6 @@ public class AIControllerRealtimeAPI
                         {
                             phoneAssistantOzeki.AddCallLog(t.User, Action.UserRecognizedText);
                         }
-                        else
-                        {
-                            session.AddCallLog(t.User, Action.UserRecognizedText);
-                        }
                         Logging.Log("User: " + t.User, sessionId, LogType.STT);
                     }
                     foreach (var action in t.Actions)
@@ -479,10 +425,6 @@ public class AIControllerRealtimeAPI
                         if (phoneAssistantOzeki != null)
                         {
                             phoneAssistantOzeki.AddCallLog(action.Text, action.ActionType);
-                        }
-                        else
-                        {
-                            session.AddCallLog(action.Text, action.ActionType);
                         }
                         Logging.Log("Action: " + action.Text, sessionId, LogType.System);
                     }
@@ -539,14 +481,6 @@ public class AIControllerRealtimeAPI
                 if (phoneAssistantOzeki != null)
                 {
                     ass = phoneAssistantOzeki.user.getConfigValue("Assistant-Intro");
-                }
-                else
-                {
-                    ass = session.user.getConfigValue("Assistant-Intro");
-                }
-                if (Config.makeOutboundCalls && session != null)
-                {
-                    ass = session.assistantIntro;
                 }
                 if (string.IsNullOrWhiteSpace(ass)) break;
                 AppendAssistantMessage(ass);
@@ -614,10 +548,6 @@ public class AIControllerRealtimeAPI
 					{
 						phoneAssistantOzeki.ValidateMessage(json);
 					}
-					else
-					{
-						session.ValidateMessage(json);
-					}
 				}
 				
 				if (saveAudio)
@@ -637,11 +567,6 @@ public class AIControllerRealtimeAPI
     private void SendSessionUpdate()
     {
         var instructions = prompt;
-        if (Config.makeOutboundCalls && session != null)
-        {
-            string assInt = session.assistantIntro;
-            instructions += "\nDu hast bereits folgende Nachricht an die Person übermittelt und wartest jetzt auf eine Antwort von der Person: " + assInt;
-        }
 
         var sessionUpdateRequest = new JObject
         {
@@ -717,10 +642,6 @@ public class AIControllerRealtimeAPI
                 if (phoneAssistantOzeki != null)
                 {
                     json = phoneAssistantOzeki.GetToolsFromMCP();
-                }
-                else
-                {
-                    json = session.GetToolsFromMCP();
                 }
                 if (!string.IsNullOrWhiteSpace(json))
                 {
@@ -798,10 +719,6 @@ public class AIControllerRealtimeAPI
                         {
                             emailSent = await phoneAssistantOzeki.SendMessageToEmailThroughTools(message, emailAddress, subject);
                         }
-                        else
-                        {
-                            emailSent = await session.SendMessageToEmailThroughTools(message, emailAddress, subject);
-                        }
                         if (emailSent)
                         {
                             SendFunctionCallResult("The email was sent successfully", callId);
@@ -827,10 +744,6 @@ public class AIControllerRealtimeAPI
                         {
                             callSuccessful = await phoneAssistantOzeki.TransferCallThroughTools(number);
                         }
-                        else
-                        {
-                            callSuccessful = await session.TransferCallThroughTools(number);
-                        }
                         
                         if (!callSuccessful)
                         {
@@ -851,10 +764,6 @@ public class AIControllerRealtimeAPI
                     {
                         caller = phoneAssistantOzeki.caller;
                     }
-                    else
-                    {
-                        caller = session.GetCallerDisplay();
-                    }
                     if (caller != "")
                     {
                         SendFunctionCallResult("Number is: " + caller, callId);
@@ -873,10 +782,6 @@ public class AIControllerRealtimeAPI
                     if (phoneAssistantOzeki != null)
                     {
                         mcpResponse = await phoneAssistantOzeki.AskMCPWithShortAudio(BuildMcpMethodWithParameters(name, argumentsJson));
-                    }
-                    else
-                    {
-                        mcpResponse = await session.AskMCPWithShortAudio(BuildMcpMethodWithParameters(name, argumentsJson));
                     }
                     Logging.Log("MCP Tool Call Output for " + name + ": " + mcpResponse, sessionId, LogType.System);
                     SendFunctionCallResult(mcpResponse, callId);
@@ -915,10 +820,6 @@ public class AIControllerRealtimeAPI
         if (phoneAssistantOzeki != null)
         {
             mcpJson = phoneAssistantOzeki.GetToolsFromMCP();
-        }
-        else
-        {
-            mcpJson = session.GetToolsFromMCP();
         }
         if (string.IsNullOrWhiteSpace(mcpJson)) return false;
         try
@@ -962,10 +863,6 @@ public class AIControllerRealtimeAPI
         if (phoneAssistantOzeki != null)
         {
             phoneAssistantOzeki.AddCallLog(text, Action.BotResponseText);
-        }
-        else
-        {
-            session.AddCallLog(text, Action.BotResponseText);
         }
     }
 
@@ -1013,11 +910,6 @@ public class AIControllerRealtimeAPI
         {
             // PhoneAssistant Ozeki: Local microphone uses 48kHz mono
             byte[] resampledBytes = Tools.Resample48000to24000(audioBytes);
-            inputAudioQueue.Enqueue(resampledBytes);
-        }
-        else
-        {
-            byte[] resampledBytes = Tools.Resample8000to24000Linear(audioBytes);
             inputAudioQueue.Enqueue(resampledBytes);
         }
     }
@@ -1129,12 +1021,7 @@ public class AIControllerRealtimeAPI
             }
             else
             {
-				if (session != null)
-				{
-					await session.PlayAudio(resampledFilePath, true);
-					Tools.DeleteFile(resampledFilePath);
-				}
-                else if (phoneAssistantOzeki != null)
+                if (phoneAssistantOzeki != null)
                 {
 					await phoneAssistantOzeki.PlayAudio(resampledFilePath, true);
 					Tools.DeleteFile(resampledFilePath);
@@ -1295,16 +1182,6 @@ public class AIControllerRealtimeAPI
 					isReceivingAudio = true;
 					
 					Logging.Log("Receiving audio chunkSize: " + chunkSize + ", chunkSendDelay: " + chunkSendDelay, sessionId, LogType.System);
-					int retVal = sdkLib.enableSendPcmStreamToRemote(sessionId, true, streamSamplesPerSec);
-					if (retVal == (int)PortSIPErrorcode.ECoreChannelVoiceNotInitialized)
-					{
-						// Ignore...
-						retVal = (int)PortSIPErrorcode.ECoreSuccess;
-					}
-					else if (retVal == (int)PortSIPErrorcode.ECoreSuccess)
-					{
-						Logging.Log("enableSendPcmStreamToRemote: Success", sessionId, LogType.System);
-					}
 				}
 				
 				var bytesList = new List<byte>();
@@ -1314,22 +1191,7 @@ public class AIControllerRealtimeAPI
 					bytesList.AddRange(seg);
                 }
 				var bytes = bytesList.ToArray();
-				int retVal2 = sdkLib.sendPcmStreamToRemote(sessionId, bytes, bytes.Length);
 				byteCount = bytes.Length;
-				
-				if (retVal2 != 0)
-				{
-					Logging.Log("Error sending audio: " + retVal2, sessionId, LogType.Error);
-					
-					if (retVal2 == (int)PortSIPErrorcode.ECoreChannelInputDataTypeNotSupport)
-					{
-						int retVal3 = sdkLib.enableSendPcmStreamToRemote(sessionId, true, streamSamplesPerSec);
-						if (retVal3 == (int)PortSIPErrorcode.ECoreSuccess)
-						{
-							Logging.Log("enableSendPcmStreamToRemote: Success", sessionId, LogType.System);
-						}
-					}
-				}
 			}
 			else
 			{
@@ -1358,38 +1220,6 @@ public class AIControllerRealtimeAPI
 	}
 
 
-
-	private void ProcessAudioLoopOnThread()
-	{
-		// Ensure only one call is running.
-		if (isProcessingOutputQueue)
-		{
-			return;
-		}
-
-		isProcessingOutputQueue = true;
-		Logging.Log("Starting audio queue processing", sessionId, LogType.System);
-
-		while (client != null && client.State == WebSocketState.Open)
-		{
-			if (outputAudioQueueThread.Count >= MaxOutputQueueSize)
-			{
-				if (isReceivingAudio == false)
-				{
-					StartReceivingAudio();
-				}
-				SendAudioData();
-			}
-			else
-			{
-				if (isReceivingAudio == true)
-				{
-					StopReceivingAudio();
-				}
-			}
-			WaitForNextCycle();
-		}
-	}
 
 	private void ProcessAudioLoopOnThreadOzeki()
 	{
@@ -1424,42 +1254,7 @@ public class AIControllerRealtimeAPI
 			WaitForNextCycle();
 		}
 	}
-	private void StartReceivingAudio()
-	{
-		isReceivingAudio = true;
-		
-		lastTS = Environment.TickCount; // Start clock from "now"
-		
-		int retVal = sdkLib.enableSendPcmStreamToRemote(sessionId, true, streamSamplesPerSec);
-		if (retVal == (int)PortSIPErrorcode.ECoreChannelVoiceNotInitialized)
-		{
-			// Ignore...
-			retVal = (int)PortSIPErrorcode.ECoreSuccess;
-			return;
-		}
-		else if (retVal == (int)PortSIPErrorcode.ECoreSuccess)
-		{
-			Logging.Log("enableSendPcmStreamToRemote: Success", sessionId, LogType.System);
-		}
-	}
 	
-	private void SendAudioData()
-    {
-		var bytesList = new List<byte>();
-		byte[] seg;
-		while ((bytesList.Count < MaxOutputQueueSize) && outputAudioQueueThread.TryDequeue(out seg))
-		{
-			bytesList.AddRange(seg);
-		}
-		var bytes = bytesList.ToArray();
-
-		int retVal = sdkLib.sendPcmStreamToRemote(sessionId, bytes, bytes.Length);
-		if (retVal != 0)
-		{
-			HandleSendError(retVal);
-		}
-	}
-    
 	private void SendAudioDataOzeki()
 	{
 		var bytesList = new List<byte>();
@@ -1486,19 +1281,6 @@ public class AIControllerRealtimeAPI
 		}
 		lastTS += PTIME;
 	}
-
-    private void HandleSendError(int errorCode)
-    {
-        Logging.Log("Error sending audio: " + errorCode.ToString(), sessionId, LogType.Error);
-        if (errorCode == (int)PortSIPErrorcode.ECoreChannelInputDataTypeNotSupport)
-        {
-            int retVal = sdkLib.enableSendPcmStreamToRemote(sessionId, true, streamSamplesPerSec);
-            if (retVal == (int)PortSIPErrorcode.ECoreSuccess)
-            {
-                Logging.Log("enableSendPcmStreamToRemote: Success", sessionId, LogType.System);
-            }
-        }
-    }
 
     public List<OpenAI.Chat.Message> GetOpenAIDialog(string message, bool saveDialog)
     {

@@ -650,7 +650,7 @@ public class AudioController {
 	public async Task ConvertTextToSpeechAsync(string inputText, string audioFilePath, User user) {
 		
 		HttpClient httpClient = new HttpClient();
-		string apiUrl = "https://api.openai.com/v1/audio/speech";
+		string apiUrl = Config.GetOpenAIURL() + "/v1/audio/speech";
 		string openAI_Key = user.getConfigValue("OpenAI-ApiKey");
 		
 		if(string.IsNullOrWhiteSpace(openAI_Key) || openAI_Key == "null") {

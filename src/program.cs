@@ -14,8 +14,6 @@ using NAudio.Wave;
 using NAudio.Lame;
 using System.Net.Http;
 using Microsoft.Extensions.Configuration;
-using Grpc.Auth;
-using Google.Cloud.AIPlatform.V1; 
 
 namespace AiVoiceBot
 {

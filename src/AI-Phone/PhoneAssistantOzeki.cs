@@ -29,7 +29,6 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
     private WaveStreamPlayback wavPlayer;
     private MailController mailController;
     private AIController aiController;
-    private LocalAIController localAiController;
     private AudioController audioController;
 
     private Stream voiceRecordingStream;

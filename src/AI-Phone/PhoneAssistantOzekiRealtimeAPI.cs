@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using Ozeki.Common;
 using System.Text.Json;
 using ai_phone_service;
+using AiVoiceBot;
 
 public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 {
@@ -38,7 +39,6 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
     // Components
     private MailController mailController;
     private AIControllerRealtimeAPI aiController;
-    private LocalAIController localAiController;
     private AudioController audioController;
     private MCPController mcpController;
 

@@ -141,7 +141,7 @@ public class MailController
             HttpClient httpClient = new HttpClient();
             string apiKey = user.getConfigValue("OpenAI-ApiKey");
             httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {apiKey}");
-            var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+            var response = await httpClient.PostAsync(Config.GetOpenAIURL() + "/v1/chat/completions", content);
             response.EnsureSuccessStatusCode();
             string responseString = await response.Content.ReadAsStringAsync();
             var doc = JsonSerializer.Deserialize<JsonElement>(responseString);

@@ -20,19 +20,17 @@ using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-namespace AI_Phone
-{
-    public class OpenAIController
+    public class AIController
     {
         public JObject knowledgeJson;
         public OpenAIClient openAIClient;
         public int assistantTimeout = 10000;
         public string assistantThreadId = "";
-        public List<Message> chatMessages = new List<Message>();
+        public List<OpenAI.Chat.Message> chatMessages = new List<OpenAI.Chat.Message>();
 
-        public OpenAIController(string apiKey)
+        public AIController(string apiKey, User user)
         {
-            openAIClient = new OpenAIClient(new OpenAIAuthentication(apiKey, "", null));
+            openAIClient = new OpenAIClient(new OpenAIAuthentication(apiKey, "", null), Config.GetOpenAIURL());
         }
 
         public async Task Init()
@@ -229,7 +227,7 @@ namespace AI_Phone
                 Logging.Log("----------------------------------------", LogType.LLM);
                 if (!string.IsNullOrWhiteSpace(answer))
                 {
-                    chatMessages.Add(new Message(Role.Assistant, answer));
+                    chatMessages.Add(new OpenAI.Chat.Message(Role.Assistant, answer));
                 }
             }
             catch (Exception ex)
@@ -244,7 +242,7 @@ namespace AI_Phone
             var result = "";
             try
             {
-                string endpoint = "https://api.openai.com/v1/threads";
+                string endpoint = Config.GetOpenAIURL() + "/v1/threads";
                 WebRequest tRequest = WebRequest.Create(endpoint);
                 tRequest.Timeout = assistantTimeout;
                 tRequest.Method = "POST";
@@ -271,7 +269,7 @@ namespace AI_Phone
             var result = "";
             try
             {
-                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/messages";
+                string endpoint = Config.GetOpenAIURL() + "/v1/threads/" + threadId + "/messages";
                 WebRequest tRequest = WebRequest.Create(endpoint);
                 tRequest.Timeout = assistantTimeout;
                 tRequest.Method = "POST";
@@ -306,7 +304,7 @@ namespace AI_Phone
             var result = "";
             try
             {
-                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/runs";
+                string endpoint = Config.GetOpenAIURL() + "/v1/threads/" + threadId + "/runs";
                 WebRequest tRequest = WebRequest.Create(endpoint);
                 tRequest.Timeout = assistantTimeout;
                 tRequest.Method = "POST";
@@ -340,7 +338,7 @@ namespace AI_Phone
             var result = "";
             try
             {
-                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/runs/" + runId;
+                string endpoint = Config.GetOpenAIURL() + "/v1/threads/" + threadId + "/runs/" + runId;
                 WebRequest tRequest = WebRequest.Create(endpoint);
                 tRequest.Timeout = assistantTimeout;
                 tRequest.Method = "GET";
@@ -366,7 +364,7 @@ namespace AI_Phone
             var result = "";
             try
             {
-                string endpoint = "https://api.openai.com/v1/threads/" + threadId + "/messages";
+                string endpoint = Config.GetOpenAIURL() + "/v1/threads/" + threadId + "/messages";
                 WebRequest tRequest = WebRequest.Create(endpoint);
                 tRequest.Timeout = assistantTimeout;
                 tRequest.Method = "GET";
@@ -397,10 +395,10 @@ namespace AI_Phone
             {
                 if (chatMessages.Count <= 0)
                 {
-                    chatMessages.Add(new Message(Role.System, ""));
+                    chatMessages.Add(new OpenAI.Chat.Message(Role.System, ""));
                 }
-                chatMessages[0] = new Message(Role.System, assistantDescription);
-                chatMessages.Add(new Message(Role.User, text));
+                chatMessages[0] = new OpenAI.Chat.Message(Role.System, assistantDescription);
+                chatMessages.Add(new OpenAI.Chat.Message(Role.User, text));
 
                 var chatModel = GetChatModel(user);
                 Logging.Log("Using ChatModel: " + chatModel, LogType.LLM);
@@ -415,7 +413,7 @@ namespace AI_Phone
                 Logging.Log("----------------------------------------", LogType.LLM);
                 if (!string.IsNullOrWhiteSpace(answer))
                 {
-                    chatMessages.Add(new Message(Role.Assistant, answer));
+                    chatMessages.Add(new OpenAI.Chat.Message(Role.Assistant, answer));
                 }
             }
             catch (Exception ex)
@@ -427,40 +425,21 @@ namespace AI_Phone
             return answer;
         }
 
+        public async Task<string> CreatChatCompletion(User user, string text, bool useAssistantDescription = true, bool saveDialog = true)
+        {
+            int count = chatMessages.Count;
+            string assistantDescription = useAssistantDescription || count == 0 ? user.config["Assistant-Description"].Value : chatMessages[0].Content;
+            var answer = await CreatChatCompletion(text, assistantDescription, user);
+            if (!saveDialog)
+            {
+                chatMessages.RemoveRange(Math.Max(count, 1), chatMessages.Count - Math.Max(count, 1));
+            }
+            return answer;
+        }
+
         public string GetChatModel(User user)
         {
-            var chatModel = (string)OpenAI.Models.Model.GPT4;
-            if (user.config != null && user.getConfigValue("ChatModel") != null)
-            {
-                var chatModels = new List<string>
-                {
-                    "gpt-4o",
-                    "gpt-4o-2024-05-13",
-                    "gpt-4-turbo",
-                    "gpt-4-turbo-2024-04-09",
-                    "gpt-4-turbo-preview",
-                    "gpt-4-0125-preview",
-                    "gpt-4-1106-preview",
-                    "gpt-4-vision-preview",
-                    "gpt-4-1106-vision-preview",
-                    "gpt-4",
-                    "gpt-4-0613",
-                    "gpt-4-32k",
-                    "gpt-4-32k-0613",
-                    "gpt-3.5-turbo-0125",
-                    "gpt-3.5-turbo",
-                    "gpt-3.5-turbo-1106",
-                    "gpt-3.5-turbo-instruct",
-                    "gpt-3.5-turbo-16k",
-                    "gpt-3.5-turbo-0613",
-                    "gpt-3.5-turbo-16k-0613"
-                };
-                if (chatModels.Contains(user.getConfigValue("ChatModel")))
-                {
-                    chatModel = user.getConfigValue("ChatModel");
-                }
-            }
-            return chatModel;
+            return Config.GetChatModel(user);
         }
 
         public async Task<string> ConvertSpeechToText(string path)
@@ -488,24 +467,24 @@ namespace AI_Phone
             return await openAIClient.AudioEndpoint.CreateTranscriptionTextAsync(request);
         }
 
-        public async Task<string> ConvertTextToSpeech(string text)
+        public async Task<string> ConvertTextToSpeech(string text, SpeechResponseFormat format)
         {
             var response = await openAIClient.AudioEndpoint.CreateSpeechAsync(new SpeechRequest(text,
-                voice: Config.GetSpeechVoice(), responseFormat: SpeechResponseFormat.MP3),
+                voice: Config.GetSpeechVoice(), responseFormat: format),
                 async (chunkCallback) =>
                 {
                     await Task.CompletedTask;
                 });
             var buffer = response.ToArray();
-            string filePath = Path.Combine(Tools.applicationDataPath, string.Format("audio/response-{0}.mp3", DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff")));
+            string filePath = Path.Combine(Tools.applicationDataPath, string.Format("audio/response-{0}.{1}", DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff"), format.ToString().ToLower()));
             await File.WriteAllBytesAsync(filePath, buffer);
             return filePath;
         }
 
-        public async Task ConvertTextToSpeech(string text, string filePath)
+        public async Task ConvertTextToSpeech(string text, string filePath, SpeechResponseFormat format)
         {
             var response = await openAIClient.AudioEndpoint.CreateSpeechAsync(new SpeechRequest(text,
-                voice: Config.GetSpeechVoice(), responseFormat: SpeechResponseFormat.MP3),
+                voice: Config.GetSpeechVoice(), responseFormat: format),
                 async (chunkCallback) =>
                 {
                     await Task.CompletedTask;
@@ -539,5 +518,31 @@ namespace AI_Phone
         {
             chatMessages.Clear();
         }
+
+        public List<OpenAI.Chat.Message> dialog => chatMessages;
+
+        public void AddDialogMessage(string role, string content)
+        {
+            chatMessages.Add(new OpenAI.Chat.Message(Enum.Parse<Role>(role), content));
+        }
+
+        public void SetDialogMessage(string role, string content, int index)
+        {
+            var message = new OpenAI.Chat.Message(Enum.Parse<Role>(role), content);
+            if (index < chatMessages.Count)
+            {
+                chatMessages[index] = message;
+            }
+            else
+            {
+                chatMessages.Add(message);
+            }
+        }
+
+        public void Dispose()
+        {
+            openAIClient?.Dispose();
+            openAIClient = null;
+            chatMessages.Clear();
+        }
     }
-}

@@ -1,0 +1,4 @@
+public static class AccessToken
+{
+    public const string SERVICE_NAME = "AI-Phone";
+}
