@@ -6,7 +6,8 @@ set -e
 cd "$(dirname "$0")/.."
 dotnet build AI-Phone.slnx -v q -nologo
 dotnet stubs/Services/bin/Debug/net10.0/services.dll stubs-data &
-trap 'kill $!' EXIT
+services=$!
+trap "kill $services" EXIT INT TERM
 sleep 2
 export OZEKI_CALLS_DIR="${OZEKI_CALLS_DIR:-$PWD/calls}"
 dotnet src/bin/Debug/net10.0/AI-Phone.dll
