@@ -125,9 +125,9 @@ public class AudioController {
 		writer.Write(System.Text.Encoding.ASCII.GetBytes("fmt "));
 		writer.Write((Int32)16);                          // Chunk size (equal to 16 if audioFormat == 1)
 		writer.Write((Int16)1);                          // Audio format (PCM=1)
-		writer.Write((Int16)2);                          // Number of channels
-		writer.Write((Int32)sampleRate / 2);            // Sample Rate
-		writer.Write(((Int32)((sampleRate / 2) * 2)));   // Byte rate
+		writer.Write((Int16)1);                          // Number of channels
+		writer.Write((Int32)sampleRate);            // Sample Rate
+		writer.Write(((Int32)(sampleRate * 2)));   // Byte rate
 		writer.Write((Int16)2);   // Block align
 		writer.Write((Int16)16);  // Bits per sample
 

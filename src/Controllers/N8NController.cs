@@ -52,7 +52,7 @@ public static class N8NController
                 chatInput = question
             };
 
-            var json = JsonSerializer.Serialize(data);
+            var json = JsonSerializer.Serialize(data, new JsonSerializerOptions { IncludeFields = true });
             var content = new StringContent(json, Encoding.UTF8, "application/json");
             dialog.Add(new Message("User", question));
 
