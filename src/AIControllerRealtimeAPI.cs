@@ -127,6 +127,8 @@ public class AIControllerRealtimeAPI
             await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing connection", CancellationToken.None);
             client.Dispose();
             client = null;  // Mark as null when the connection is closed
+            isProcessingOutputQueue = false;
+            sessionInitialized = false;
 
             Logging.Log("WebSocket Closed Successfully", sessionId, LogType.System);
 

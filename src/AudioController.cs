@@ -10,6 +10,7 @@ using Microsoft.CognitiveServices.Speech.Audio;
 
 // NAudio
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using NAudio.Lame;
 
 // OpenAI
@@ -509,10 +510,7 @@ public class AudioController {
 			WaveFormat originalFormat = reader.WaveFormat;
 			WaveFormat targetFormat = new WaveFormat(newSampleRate, originalFormat.BitsPerSample, originalFormat.Channels);
 
-			using (var resampler = new MediaFoundationResampler(reader, targetFormat)) {
-				resampler.ResamplerQuality = 60;
-				WaveFileWriter.CreateWaveFile(outputFilePath, resampler);
-			}
+			WaveFileWriter.CreateWaveFile16(outputFilePath, new WdlResamplingSampleProvider(reader.ToSampleProvider(), targetFormat.SampleRate));
 		}
 		long endTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 		Logging.Log("Update Wav-SampleRate duration: " + (endTime - startTime) + "ms", LogType.System);

@@ -767,9 +767,8 @@ public static class Tools
         {
             using (var memStream = new MemoryStream(pcmData))
             using (var originalStream = new RawSourceWaveStream(memStream, originalFormat))
-            using (var resampler = new MediaFoundationResampler(originalStream, targetFormat))
             {
-                resampler.ResamplerQuality = 60; // High quality
+                var resampler = new WdlResamplingSampleProvider(originalStream.ToSampleProvider(), targetFormat.SampleRate).ToWaveProvider16();
                 using (var resampledStream = new MemoryStream())
                 {
                     byte[] buffer = new byte[4096];

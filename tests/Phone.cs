@@ -41,11 +41,12 @@ public sealed class Phone : IDisposable
     public readonly string Calls = Directory.CreateTempSubdirectory("calls-").FullName;
     readonly Worker worker = new(NullLogger<Worker>.Instance);
     readonly int logMark = log.Mark();
+    readonly DateTime started = DateTime.Now;
 
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
         Console.SetOut(log);
     }
 
@@ -152,6 +153,18 @@ public sealed class Phone : IDisposable
         var samples = new float[reader.SampleCount];
         reader.ToSampleProvider().Read(samples, 0, samples.Length);
         return ToneCode.Decode(samples, reader.WaveFormat.SampleRate).Split('\n');
+    }
+
+    /// <summary>The call log that the program saved in its data folder last, once the call has ended.</summary>
+    public async Task<string> CallLog()
+    {
+        string folder = Path.Combine(DataPath, "calllogs");
+        for (var end = DateTime.Now.AddSeconds(10); DateTime.Now < end; await Task.Delay(100))
+        {
+            var saved = Directory.Exists(folder) ? Directory.GetFiles(folder).Where(file => File.GetLastWriteTime(file) >= started).Order().ToArray() : [];
+            if (saved.Length > 0) return File.ReadAllText(saved[^1]);
+        }
+        throw new TimeoutException("No call log saved since the program started\n" + Log);
     }
 
     public void Dispose()

@@ -24,7 +24,7 @@ public class WatchdogTests
         File.WriteAllText(Path.Combine(install, "config.json"), "{\"OpenAIURL\":\"http://localhost:3000\"}");
 
         var start = new ProcessStartInfo("dotnet", Path.Combine(install, "AI-Phone.dll")) { RedirectStandardOutput = true, WorkingDirectory = install };
-        start.Environment["XDG_DATA_HOME"] = Path.Combine(install, "data");
+        start.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(install, "data")).FullName;
         start.Environment["OZEKI_CALLS_DIR"] = Path.Combine(install, "calls");
         var output = new StringBuilder();
         using var program = Process.Start(start);

@@ -1175,6 +1175,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 
             if (call.CallState.ToString() == "Completed")
             {
+                aiController.StopRealtimeAPI();
                 user.UpdateUserData();
                 if (user.UseWebLog())
                 {
