@@ -144,10 +144,10 @@ public sealed class Phone : IDisposable
         throw new TimeoutException("No event '" + text + "' in:\n" + Events(caller) + "\n" + Log);
     }
 
-    /// <summary>Waits for the caller to hang up, then reads back what the caller heard: one line per utterance.</summary>
-    public async Task<string[]> Heard(string caller, string lastEvent = "caller hung up", int seconds = 60)
+    /// <summary>Waits for the call to end, then reads back what the caller heard: one line per utterance.</summary>
+    public async Task<string[]> Heard(string caller, int seconds = 60)
     {
-        await WaitForEvent(caller, lastEvent, seconds);
+        await WaitForEvent(caller, "call ended", seconds);
         await Task.Delay(1000);
         using var reader = new WaveFileReader(Path.Combine(Calls, caller + ".out.wav"));
         var samples = new float[reader.SampleCount];
@@ -170,5 +170,15 @@ public sealed class Phone : IDisposable
     public void Dispose()
     {
         Program?.Dispose();
+    }
+}
+
+public static class JSONNodeExtensions
+{
+    /// <summary>Sets a key and returns the node, for user data written inline.</summary>
+    public static SimpleJSON.JSONNode With(this SimpleJSON.JSONNode node, string key, string value)
+    {
+        node[key] = value;
+        return node;
     }
 }

@@ -79,6 +79,7 @@ namespace Ozeki.VoIP
                 state = to;
                 if (to == CallState.Completed) leaving = true;
                 if (log != null) Log(log);
+                if (to == CallState.Completed && Incoming) Log("call ended");
                 var args = new CallStateChangedArgs(to, code, reason, error);
                 events = events.ContinueWith(_ =>
                 {
@@ -206,7 +207,7 @@ namespace Ozeki.VoIP
 
         void CallerTick(long tick, short[] heardFrame, bool empty)
         {
-            quietTicks = empty ? quietTicks + 1 : 0;
+            quietTicks = empty && !onHold && !line.TransferRinging() ? quietTicks + 1 : 0; // waiting is not quiet
             if (part == null)
             {
                 if (Math.Sqrt(heardFrame.Average(s => (s / 32768.0) * (s / 32768.0))) > 0.01) heard = true;
