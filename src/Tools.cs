@@ -287,7 +287,7 @@ public static class Tools
                 int endIndex = text.IndexOf("]", startIndex);
                 string email_p = text.Substring(startIndex, endIndex - startIndex);
                 email = email_p;
-                return true;
+                return email_p.Contains("@");
             }
         }
         catch (Exception e)
