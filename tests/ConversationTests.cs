@@ -4,15 +4,6 @@ using Xunit;
 [Collection("Program")]
 public class ConversationTests
 {
-    static async Task<Phone> Started(Action<SimpleJSON.JSONNode> change = null)
-    {
-        var userConfig = Phone.UserConfig();
-        change?.Invoke(userConfig);
-        var phone = await Phone.Start(userConfig);
-        await phone.WaitForLog("Registration succeeded - Online!");
-        return phone;
-    }
-
     [Theory]
     [InlineData("openAI")]
     [InlineData("microsoft")]
@@ -20,20 +11,20 @@ public class ConversationTests
     {
         string intro = "Willkommen " + tts + " " + DateTime.Now.Ticks % 1000;
         Action<SimpleJSON.JSONNode> change = config => { config["TTS-Service"] = tts; config["Assistant-Intro"] = intro; };
-        using (var phone = await Started(change))
+        using (var phone = await Phone.Started(change))
         {
             Assert.Contains("Assistant intro speech updated!", phone.Log);
             phone.Call("0301", "Hallo");
             Assert.Equal(new[] { intro, "Sie sagten: Hallo" }, await phone.Heard("0301"));
         }
-        using var again = await Started(change);
+        using var again = await Phone.Started(change);
         Assert.Contains("Assistant-Intro is up to date", again.Log);
     }
 
     [Fact]
     public async Task CallerIsAnsweredTurnByTurn()
     {
-        using var phone = await Started();
+        using var phone = await Phone.Started();
         phone.Call("0302", "Guten Tag", "Wie spaet ist es?");
         Assert.Equal(new[] { "Hallo", "Sie sagten: Guten Tag", "Sie sagten: Wie spaet ist es?" }, await phone.Heard("0302"));
     }
@@ -41,7 +32,7 @@ public class ConversationTests
     [Fact]
     public async Task SpeechIsRecognisedThroughMicrosoft()
     {
-        using var phone = await Started(config => config["STT-Service"] = "microsoft");
+        using var phone = await Phone.Started(config => config["STT-Service"] = "microsoft");
         phone.Call("0303", "Guten Tag");
         Assert.Equal(new[] { "Hallo", "Sie sagten: Guten Tag" }, await phone.Heard("0303"));
     }
@@ -51,7 +42,7 @@ public class ConversationTests
     [InlineData("n8n-URL", "/webhook/n8n-1")]
     public async Task AnswerComesFromTheAssistantWhoseAddressIsSet(string key, string path)
     {
-        using var phone = await Started(config => config[key] = "http://localhost:3000" + path);
+        using var phone = await Phone.Started(config => config[key] = "http://localhost:3000" + path);
         phone.Call("0304", "Guten Tag");
         Assert.Equal(new[] { "Hallo", "Sie sagten: Guten Tag" }, await phone.Heard("0304"));
         Assert.Contains("POST " + path + " -> 200", phone.Log);
@@ -61,7 +52,7 @@ public class ConversationTests
     [Fact]
     public async Task SpeechWithoutWordsPlaysTheApology()
     {
-        using var phone = await Started();
+        using var phone = await Phone.Started();
         var click = new float[4000];
         for (int i = 1000; i < 1160; i++) click[i] = (float)(0.5 * Math.Sin(i * 0.8));
         phone.Call("0305", click);

@@ -21,8 +21,7 @@ public class MailTests
     public async Task MessageIsMailedWithTheCallersNumber(string target, string address)
     {
         var since = DateTime.Now;
-        using var phone = await Phone.Start(Phone.UserConfig());
-        await phone.WaitForLog("Registration succeeded - Online!");
+        using var phone = await Phone.Started();
         phone.Call("0701", "Nachricht an " + target + ": Bitte zurueckrufen");
         await phone.WaitForEvent("0701", "play die-nachricht-wurde-uebermittelt.mp3");
         string mail = await MailTo(address, since);
@@ -34,10 +33,7 @@ public class MailTests
     [Fact]
     public async Task RefusedLoginPlaysTheFailurePrompt()
     {
-        var userConfig = Phone.UserConfig();
-        userConfig["mailing"]["password"] = "wrong";
-        using var phone = await Phone.Start(userConfig);
-        await phone.WaitForLog("Registration succeeded - Online!");
+        using var phone = await Phone.Started(config => config["mailing"]["password"] = "wrong");
         phone.Call("0702", "Nachricht an max@firma.de: Bitte zurueckrufen");
         await phone.WaitForEvent("0702", "play die-nachricht-konnte-nicht-uebermittelt-werden.mp3");
     }

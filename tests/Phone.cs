@@ -84,6 +84,16 @@ public sealed class Phone : IDisposable
         return phone;
     }
 
+    /// <summary>Starts the program on the shipped user config with a test's changes, once its line is registered.</summary>
+    public static async Task<Phone> Started(Action<JSONNode> change = null)
+    {
+        var userConfig = UserConfig();
+        change?.Invoke(userConfig);
+        var phone = await Start(userConfig);
+        await phone.WaitForLog("Registration succeeded - Online!");
+        return phone;
+    }
+
     /// <summary>Stores user data on the backend stand-in under a new key, and returns the key.</summary>
     public static string PutOnBackend(JSONNode userData)
     {
@@ -170,15 +180,5 @@ public sealed class Phone : IDisposable
     public void Dispose()
     {
         Program?.Dispose();
-    }
-}
-
-public static class JSONNodeExtensions
-{
-    /// <summary>Sets a key and returns the node, for user data written inline.</summary>
-    public static SimpleJSON.JSONNode With(this SimpleJSON.JSONNode node, string key, string value)
-    {
-        node[key] = value;
-        return node;
     }
 }

@@ -4,14 +4,9 @@ using Xunit;
 [Collection("Program")]
 public class RealtimeTests
 {
-    public static async Task<Phone> Started(Action<SimpleJSON.JSONNode> change = null)
+    public static Task<Phone> Started(Action<SimpleJSON.JSONNode> change = null)
     {
-        var userConfig = Phone.UserConfig();
-        userConfig["UseRealtimeAPI"] = "true";
-        change?.Invoke(userConfig);
-        var phone = await Phone.Start(userConfig);
-        await phone.WaitForLog("Registration succeeded - Online!");
-        return phone;
+        return Phone.Started(config => { config["UseRealtimeAPI"] = "true"; change?.Invoke(config); });
     }
 
     [Theory]

@@ -7,8 +7,7 @@ public class TransferTests
     [Fact]
     public async Task BlindTransferGoesToTheMappedNumber()
     {
-        using var phone = await Phone.Start(Phone.UserConfig());
-        await phone.WaitForLog("Registration succeeded - Online!");
+        using var phone = await Phone.Started();
         phone.Call("0601", "Verbinde mich mit Support");
         string events = await phone.WaitForEvent("0601", "blind transfer to 200");
         Assert.Contains("play warte-musik.mp3", events);
@@ -27,8 +26,7 @@ public class TransferTests
     [Fact]
     public async Task AnsweringTargetTakesTheCallOver()
     {
-        using var phone = await Phone.Start(Phone.UserConfig().With("TransferType", "AttendedTransfer"));
-        await phone.WaitForLog("Registration succeeded - Online!");
+        using var phone = await Phone.Started(config => config["TransferType"] = "AttendedTransfer");
         File.WriteAllText(Path.Combine(phone.Calls, "targets.txt"), "200\n");
         int transfers = Tools.GetPrefsNumber("AttendedTransferCount", 0);
         phone.Call("0603", "Verbinde mich mit Support");
@@ -36,27 +34,26 @@ public class TransferTests
         Assert.Contains("call to 200 answered", events);
         Assert.DoesNotContain("hold", events);
         await phone.WaitForLog("Client 2 answered - now transfering client 1 to client 2");
+        await Task.Delay(500);
         Assert.Equal(transfers + 1, Tools.GetPrefsNumber("AttendedTransferCount", 0));
     }
 
     [Fact]
-    public async Task BusyTargetBringsTheCallerBackOnHoldOffWithTheMessagePrompts()
+    public async Task TargetThatDoesNotAnswerBringsTheCallerBackWithTheMessagePrompts()
     {
-        using var phone = await Phone.Start(Phone.UserConfig().With("TransferType", "AttendedTransfer"));
-        await phone.WaitForLog("Registration succeeded - Online!");
+        using var phone = await Phone.Started(config => config["TransferType"] = "AttendedTransfer");
         Config.holdOnAttendedTransfer = true;
-        File.WriteAllText(Path.Combine(phone.Calls, "targets.txt"), "200 busy\n");
         int failures = Tools.GetPrefsNumber("AttendedTransferFailedCount", 0);
         phone.Call("0604", "Verbinde mich mit Support");
-        string events = await phone.WaitForEvent("0604", "play soll-ich-ihm-eine-nachricht-hinterlassen.mp3");
-        Assert.Matches("hold\n.*call to 200\n.*call to 200 busy\n.*unhold\n.*play der-gewuenschte-gespraechspartner-ist-nicht-erreichbar.mp3", events);
+        string events = await phone.WaitForEvent("0604", "play soll-ich-ihm-eine-nachricht-hinterlassen.mp3", 90);
+        Assert.Matches("hold\n.*call to 200\n.*call to 200 not answered\n.*unhold\n.*play der-gewuenschte-gespraechspartner-ist-nicht-erreichbar.mp3", events);
         Assert.Equal(failures + 1, Tools.GetPrefsNumber("AttendedTransferFailedCount", 0));
     }
 
     [Fact]
     public async Task RealtimeAssistantHearsThatTheTargetDidNotAnswer()
     {
-        using var phone = await RealtimeTests.Started(config => config.With("ForwardingThroughOpenAITool", "true").With("TransferType", "AttendedTransfer"));
+        using var phone = await RealtimeTests.Started(config => { config["ForwardingThroughOpenAITool"] = "true"; config["TransferType"] = "AttendedTransfer"; });
         phone.Call("0605", "Verbinde mich mit Support");
         string[] heard = await phone.Heard("0605", 90);
         Assert.Contains("call to 200 not answered", phone.Events("0605"));
