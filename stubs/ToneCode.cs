@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using NAudio.Wave;
 
 internal static class ToneCode
 {
@@ -62,6 +63,25 @@ internal static class ToneCode
             text.Append(Symbol(samples, (start + 2) * frame, (f - 2) * frame, sampleRate));
         }
         return text.ToString();
+    }
+
+    /// <summary>A WAV file (PCM or IEEE float, any rate) as mono samples, its channels mixed.</summary>
+    public static float[] ReadWav(string path, out int sampleRate)
+    {
+        using var reader = new WaveFileReader(path);
+        var provider = reader.ToSampleProvider();
+        int channels = provider.WaveFormat.Channels;
+        sampleRate = provider.WaveFormat.SampleRate;
+        var mono = new List<float>();
+        var buffer = new float[channels * 4096];
+        for (int read; (read = provider.Read(buffer, 0, buffer.Length)) > 0;)
+            for (int i = 0; i + channels <= read; i += channels)
+            {
+                float sum = 0;
+                for (int c = 0; c < channels; c++) sum += buffer[i + c];
+                mono.Add(sum / channels);
+            }
+        return mono.ToArray();
     }
 
     static char Symbol(float[] samples, int from, int to, int sampleRate)

@@ -159,10 +159,8 @@ public sealed class Phone : IDisposable
     {
         await WaitForEvent(caller, "call ended", seconds);
         await Task.Delay(1000);
-        using var reader = new WaveFileReader(Path.Combine(Calls, caller + ".out.wav"));
-        var samples = new float[reader.SampleCount];
-        reader.ToSampleProvider().Read(samples, 0, samples.Length);
-        return ToneCode.Decode(samples, reader.WaveFormat.SampleRate).Split('\n');
+        var samples = ToneCode.ReadWav(Path.Combine(Calls, caller + ".out.wav"), out int sampleRate);
+        return ToneCode.Decode(samples, sampleRate).Split('\n');
     }
 
     /// <summary>The call log that the program saved in its data folder last, once the call has ended.</summary>

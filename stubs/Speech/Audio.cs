@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using NAudio.Wave;
 
 namespace Microsoft.CognitiveServices.Speech.Audio
 {
@@ -68,19 +67,8 @@ namespace Microsoft.CognitiveServices.Speech.Audio
         /// <summary>Reads the WAV file at once: PCM 8/16/24/32 bit or IEEE float, any rate, channels mixed to mono.</summary>
         public static AudioConfig FromWavFileInput(string fileName)
         {
-            using var reader = new WaveFileReader(fileName);
-            var provider = reader.ToSampleProvider();
-            int channels = provider.WaveFormat.Channels;
-            var mono = new List<float>();
-            var buffer = new float[channels * 4096];
-            for (int read; (read = provider.Read(buffer, 0, buffer.Length)) > 0;)
-                for (int i = 0; i + channels <= read; i += channels)
-                {
-                    float sum = 0;
-                    for (int c = 0; c < channels; c++) sum += buffer[i + c];
-                    mono.Add(sum / channels);
-                }
-            return new AudioConfig { FileSamples = mono.ToArray(), FileSampleRate = provider.WaveFormat.SampleRate };
+            float[] samples = ToneCode.ReadWav(fileName, out int sampleRate);
+            return new AudioConfig { FileSamples = samples, FileSampleRate = sampleRate };
         }
 
         public void Dispose() { }

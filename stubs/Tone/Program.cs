@@ -3,7 +3,6 @@
 //   tone make "<text>" <out.wav> [rate]   16-bit mono WAV, default 16000 Hz, written beside the target then moved in
 //   tone read <in.wav>                    the decoded text, one line per utterance (any PCM or float WAV)
 using System;
-using System.Collections.Generic;
 using System.IO;
 using NAudio.Wave;
 
@@ -20,19 +19,7 @@ if (args.Length >= 3 && args.Length <= 4 && args[0] == "make" && (args.Length ==
 if (args.Length == 2 && args[0] == "read")
 {
     if (!File.Exists(args[1])) { Console.Error.WriteLine($"tone: no such file: {args[1]}"); return 1; }
-    using var reader = new WaveFileReader(args[1]);
-    var provider = reader.ToSampleProvider();
-    int channels = provider.WaveFormat.Channels;
-    var mono = new List<float>();
-    var buffer = new float[channels * 4096];
-    for (int read; (read = provider.Read(buffer, 0, buffer.Length)) > 0;)
-        for (int i = 0; i + channels <= read; i += channels)
-        {
-            float sum = 0;
-            for (int c = 0; c < channels; c++) sum += buffer[i + c];
-            mono.Add(sum / channels);
-        }
-    string text = ToneCode.Decode(mono.ToArray(), provider.WaveFormat.SampleRate);
+    string text = ToneCode.Decode(ToneCode.ReadWav(args[1], out int sampleRate), sampleRate);
     if (text.Length > 0) Console.WriteLine(text);
     return 0;
 }
