@@ -93,6 +93,10 @@ public static class Tools
                 byte[] encryptedContent = File.ReadAllBytes(guidFile);
                 encryptionPassword = DecryptToString(encryptedContent, "AI-Phone");
             }
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(guidFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
         }
         catch (Exception e)
         {
@@ -483,7 +487,7 @@ public static class Tools
         var memoryStream = new MemoryStream();
         var cryptoTransform = aes.CreateEncryptor();
         var cryptoStream = new CryptoStream(memoryStream, cryptoTransform, CryptoStreamMode.Write);
-        byte[] bytes = System.Text.Encoding.ASCII.GetBytes(plainText);
+        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(plainText);
         cryptoStream.Write(bytes, 0, bytes.Length);
         cryptoStream.FlushFinalBlock();
         byte[] array = memoryStream.ToArray();
@@ -825,8 +829,8 @@ public static class Tools
                 {
                     using (var mp3Reader = new Mp3FileReader(audioPath))
                     {
-                        var pcmStream = WaveFormatConversionStream.CreatePcmStream(mp3Reader);
-                        var resampler = new MediaFoundationResampler(pcmStream, new WaveFormat(targetRate, pcmStream.WaveFormat.BitsPerSample, pcmStream.WaveFormat.Channels));
+                        using var pcmStream = WaveFormatConversionStream.CreatePcmStream(mp3Reader);
+                        using var resampler = new MediaFoundationResampler(pcmStream, new WaveFormat(targetRate, pcmStream.WaveFormat.BitsPerSample, pcmStream.WaveFormat.Channels));
                         resampler.ResamplerQuality = 60;
 
                         var outputPath = Path.Combine(folderPath, name + ".mp3");

@@ -49,7 +49,7 @@ namespace ai_phone_service
                     }
                 }
 
-                await Init();
+                await Init(stoppingToken);
             
                 while (!stoppingToken.IsCancellationRequested)
                 {
@@ -71,7 +71,7 @@ namespace ai_phone_service
             }
         }
 
-        protected async Task Init()
+        protected async Task Init(CancellationToken stoppingToken)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace ai_phone_service
                 
                 LoadProgram();
 
-                ValidateSoftphoneRunning();
+                ValidateSoftphoneRunning(stoppingToken);
             }
             catch (Exception ex)
             {
@@ -139,7 +139,7 @@ namespace ai_phone_service
 
             try
             {
-                HttpClient httpClient = new();
+                using HttpClient httpClient = new();
 
                 using (var request = new HttpRequestMessage(HttpMethod.Get, url))
                 {
@@ -340,36 +340,43 @@ namespace ai_phone_service
             }
         }
 
-        public async Task ValidateSoftphoneRunning()
+        public async Task ValidateSoftphoneRunning(CancellationToken stoppingToken)
         {
-            // Periodically validate that the SoftphoneProgram is running
-            while (true)
+            // Periodically validate that the SoftphoneProgram is running, until the service stops
+            while (!stoppingToken.IsCancellationRequested)
             {
-                await Task.Delay(60 * 1000);
+                await Task.Delay(60 * 1000, stoppingToken);
 
-                if (program != null)
+                try
                 {
-                    var isReady = program.IsSoftphoneReady();
+                    if (program != null)
+                    {
+                        var isReady = program.IsSoftphoneReady();
 
-                    if (isReady == false)
+                        if (isReady == false)
+                        {
+                            Logging.Log("Restarting SoftphoneProgram ... ", LogType.System);
+
+                            program.Dispose();
+                            program = null;
+
+                            await this.LoadUserData();
+
+                            // Restart the SoftphoneProgram
+                            this.LoadProgram();
+                        }
+                    }
+                    else
                     {
                         Logging.Log("Restarting SoftphoneProgram ... ", LogType.System);
-
-                        program.Dispose();
-                        program = null;
-
-                        await this.LoadUserData();
 
                         // Restart the SoftphoneProgram
                         this.LoadProgram();
                     }
                 }
-                else
+                catch (Exception ex)
                 {
-                    Logging.Log("Restarting SoftphoneProgram ... ", LogType.System);
-
-                    // Restart the SoftphoneProgram
-                    this.LoadProgram();
+                    Logging.Log("ValidateSoftphoneRunning exception: " + ex.Message, LogType.Error);
                 }
             }
         }

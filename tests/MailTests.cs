@@ -31,11 +31,18 @@ public class MailTests
     }
 
     [Fact]
-    public async Task RefusedLoginPlaysTheFailurePrompt()
+    public async Task RefusedLoginOrUntrustedCertificatePlaysTheFailurePrompt()
     {
-        using var phone = await Phone.Started(config => config["mailing"]["password"] = "wrong");
-        phone.Call("0702", "Nachricht an max@firma.de: Bitte zurueckrufen");
-        await phone.WaitForEvent("0702", "play die-nachricht-konnte-nicht-uebermittelt-werden.mp3");
+        using (var phone = await Phone.Started(config => config["mailing"]["password"] = "wrong"))
+        {
+            phone.Call("0702", "Nachricht an max@firma.de: Bitte zurueckrufen");
+            await phone.WaitForEvent("0702", "play die-nachricht-konnte-nicht-uebermittelt-werden.mp3");
+        }
+        // the certificate check turned off for that user is on again for the next
+        using var checking = await Phone.Started(config => config["mailing"]["certificateValidation"] = "true");
+        checking.Call("0704", "Nachricht an max@firma.de: Bitte zurueckrufen");
+        await checking.WaitForEvent("0704", "play die-nachricht-konnte-nicht-uebermittelt-werden.mp3");
+        Assert.DoesNotContain("SMTP AUTH", checking.Log);
     }
 
     [Fact]

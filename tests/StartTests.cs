@@ -16,6 +16,7 @@ public class StartTests
         string log = await phone.WaitForLog("Registration succeeded - Online!");
         Assert.Contains(reason, log);
         Assert.Contains("Program " + program + " loaded", log);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(Phone.DataPath, "guid")));
     }
 
     [Fact]

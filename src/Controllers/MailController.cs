@@ -45,6 +45,7 @@ public class MailController
 
     public async Task<bool> SendEmail(MailData mailData)
     {
+        RemoteCertificateValidationCallback certificateValidation = ServicePointManager.ServerCertificateValidationCallback;
         try
         {
             Logging.Log("Sending email to " + mailData.targetEmail + ", Message: " + mailData.message, LogType.System);
@@ -55,7 +56,7 @@ public class MailController
                 return false;
             }
 
-            MailMessage email = new MailMessage(mailData.fromMailAddress, mailData.targetMailAddress);
+            using MailMessage email = new MailMessage(mailData.fromMailAddress, mailData.targetMailAddress);
 
             // Optional: LLM-generierter Betreff, falls aktiviert und kein Betreff gesetzt
             string effectiveSubject = mailData.subject;
@@ -80,7 +81,7 @@ public class MailController
                     };
             }
 
-            SmtpClient smtpClient = new SmtpClient();
+            using SmtpClient smtpClient = new SmtpClient();
             smtpClient.Host = mailData.host;
             smtpClient.Port = mailData.port;
             smtpClient.Credentials = new NetworkCredential(mailData.username, mailData.password);
@@ -94,6 +95,10 @@ public class MailController
         catch (Exception e)
         {
             Logging.Log("SendEmail exception: " + e.Message, LogType.Error);
+        }
+        finally
+        {
+            ServicePointManager.ServerCertificateValidationCallback = certificateValidation;
         }
 
         return false;
@@ -138,7 +143,7 @@ public class MailController
             };
             string json = JsonSerializer.Serialize(requestBody);
             var content = new StringContent(json, Encoding.UTF8, "application/json");
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
             string apiKey = user.getConfigValue("OpenAI-ApiKey");
             httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {apiKey}");
             var response = await httpClient.PostAsync(Config.GetOpenAIURL() + "/v1/chat/completions", content);

@@ -86,7 +86,7 @@ public class MailData
     {
         if (String.IsNullOrWhiteSpace(subject))
         {
-            subject = "Nachricht von " + targetEmail;
+            subject = "Nachricht von " + CallerID;
             if (!String.IsNullOrWhiteSpace(CallerDisplay))
             {
                 subject = "Nachricht von " + CallerDisplay;
