@@ -70,6 +70,7 @@ public class AIControllerRealtimeAPI
     private int turnCounter = 0;
     private int currentTurnId = 0; // Tracks the currently active turn for multi-turn interactions
     private readonly Dictionary<int, Turn> turns = new Dictionary<int, Turn>();
+    private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
     public AIControllerRealtimeAPI(PhoneAssistantOzekiRealtimeAPI phoneAssistantOzeki, string apiKey, string prompt, bool forwardingThroughOpenAITools, bool usingMCP, float temperature, float speedOfSpeach, string transcriptionLanguage)
     {
@@ -209,28 +210,39 @@ public class AIControllerRealtimeAPI
     {
         byte[] buffer = new byte[16384];
         StringBuilder messageBuffer = new StringBuilder();  // Buffer to accumulate partial JSON message
+        Decoder decoder = Encoding.UTF8.GetDecoder();  // Keeps a character split between two parts
 
         while (client.State == WebSocketState.Open)
         {
-            var result = await client.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-            string partialMessage = Encoding.UTF8.GetString(buffer, 0, result.Count);
-
-            // Append the received part to the accumulated message
-            messageBuffer.Append(partialMessage);
-
-            // Check if the message is complete.
-            if (result.EndOfMessage)
+            try
             {
-                string completeMessage = messageBuffer.ToString();
-                messageBuffer.Clear();  // Clear the buffer for the next message
+                var result = await client.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                char[] chars = new char[decoder.GetCharCount(buffer, 0, result.Count)];
+                string partialMessage = new string(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0));
 
-                // Check if completeMessage is empty or not only a string
-                // Sometimes completeMessage includes random characters like "kl" or "789"
-                if (completeMessage.Trim().StartsWith("{"))
+                // Append the received part to the accumulated message
+                messageBuffer.Append(partialMessage);
+
+                // Check if the message is complete.
+                if (result.EndOfMessage)
                 {
-                    JObject json = JObject.Parse(completeMessage);
-                    await HandleWebSocketMessage(json);
+                    string completeMessage = messageBuffer.ToString();
+                    messageBuffer.Clear();  // Clear the buffer for the next message
+
+                    // Check if completeMessage is empty or not only a string
+                    // Sometimes completeMessage includes random characters like "kl" or "789"
+                    if (completeMessage.Trim().StartsWith("{"))
+                    {
+                        JObject json = JObject.Parse(completeMessage);
+                        await HandleWebSocketMessage(json);
+                    }
                 }
+            }
+            catch (Exception e)
+            {
+                messageBuffer.Clear();
+                decoder.Reset();
+                Logging.Log("ReceiveMessagesLoop exception: " + e.Message, sessionId, LogType.Error);
             }
         }
     }
@@ -240,7 +252,10 @@ public class AIControllerRealtimeAPI
         lock (turnLock)
         {
             currentTurnId = ++turnCounter;
-            turns[currentTurnId] = new Turn { Id = currentTurnId };
+            if (!turns.ContainsKey(currentTurnId))  // keeps a turn with actions queued for it
+            {
+                turns[currentTurnId] = new Turn { Id = currentTurnId };
+            }
         }
     }
 
@@ -468,7 +483,7 @@ public class AIControllerRealtimeAPI
                 break;
             case "session.created":
                 Logging.Log("SendSessionUpdate", sessionId, LogType.System);
-                SendSessionUpdate();
+                await SendSessionUpdate();
                 break;
             case "session.updated":
                 Logging.Log("SocketMessage [session.updated]", sessionId, LogType.System);
@@ -485,7 +500,7 @@ public class AIControllerRealtimeAPI
                     ass = phoneAssistantOzeki.user.getConfigValue("Assistant-Intro");
                 }
                 if (string.IsNullOrWhiteSpace(ass)) break;
-                AppendAssistantMessage(ass);
+                await AppendAssistantMessage(ass);
                 
                 break;
             case "input_audio_buffer.speech_started":
@@ -566,7 +581,7 @@ public class AIControllerRealtimeAPI
         }
     }
 
-    private void SendSessionUpdate()
+    private async Task SendSessionUpdate()
     {
         var instructions = prompt;
 
@@ -686,7 +701,7 @@ public class AIControllerRealtimeAPI
             var messageText = sessionUpdateRequest.ToString();
             var message = Encoding.UTF8.GetBytes(messageText);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            client.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Text, true, cts.Token);
+            await SendMessageAsync(message, cts.Token);
             Logging.Log("Sent session update: " + messageText, sessionId, LogType.System);
         } catch (Exception e)
         {
@@ -723,11 +738,11 @@ public class AIControllerRealtimeAPI
                         }
                         if (emailSent)
                         {
-                            SendFunctionCallResult("The email was sent successfully", callId);
+                            await SendFunctionCallResult("The email was sent successfully", callId);
                         }
                         else
                         {
-                            SendFunctionCallResult("The message could not be delivered", callId);
+                            await SendFunctionCallResult("The message could not be delivered", callId);
                         }
                         UnPauseRealtimeAPI();
                         return;
@@ -749,7 +764,7 @@ public class AIControllerRealtimeAPI
                         
                         if (!callSuccessful)
                         {
-                            SendFunctionCallResult("The contact person is not available", callId);
+                            await SendFunctionCallResult("The contact person is not available", callId);
                             UnPauseRealtimeAPI();
                         }
                         else
@@ -768,12 +783,12 @@ public class AIControllerRealtimeAPI
                     }
                     if (caller != "")
                     {
-                        SendFunctionCallResult("Number is: " + caller, callId);
+                        await SendFunctionCallResult("Number is: " + caller, callId);
                         return;
                     }
                     else
                     {
-                        SendFunctionCallResult("Could not get number of the caller", callId);
+                        await SendFunctionCallResult("Could not get number of the caller", callId);
                         return;
                     }
                 }
@@ -786,7 +801,7 @@ public class AIControllerRealtimeAPI
                         mcpResponse = await phoneAssistantOzeki.AskMCPWithShortAudio(BuildMcpMethodWithParameters(name, argumentsJson));
                     }
                     Logging.Log("MCP Tool Call Output for " + name + ": " + mcpResponse, sessionId, LogType.System);
-                    SendFunctionCallResult(mcpResponse, callId);
+                    await SendFunctionCallResult(mcpResponse, callId);
                     UnPauseRealtimeAPI();
                     return;
                 }
@@ -802,10 +817,10 @@ public class AIControllerRealtimeAPI
         }
     }
 
-    public void OnContactPersonDidNotAnswer()
+    public async Task OnContactPersonDidNotAnswer()
     {
         Logging.Log("OnContactPersonDidNotAnswer called, id: " + temporaryCallIdForTheCallFunction, LogType.System);
-        SendFunctionCallResult("The contact person is not available", temporaryCallIdForTheCallFunction);
+        await SendFunctionCallResult("The contact person is not available", temporaryCallIdForTheCallFunction);
         temporaryCallIdForTheCallFunction = "-1";
         UnPauseRealtimeAPI();
     }
@@ -860,7 +875,7 @@ public class AIControllerRealtimeAPI
             }
         };
 
-        await client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request.ToString())), WebSocketMessageType.Text, true, CancellationToken.None);
+        await SendMessageAsync(Encoding.UTF8.GetBytes(request.ToString()), CancellationToken.None);
         Logging.Log("Sent assistant message: " + text, sessionId, LogType.System);
         if (phoneAssistantOzeki != null)
         {
@@ -868,7 +883,7 @@ public class AIControllerRealtimeAPI
         }
     }
 
-    private void SendFunctionCallResult(string result, string callId)
+    private async Task SendFunctionCallResult(string result, string callId)
     {
         var request = new JObject
         {
@@ -880,25 +895,40 @@ public class AIControllerRealtimeAPI
                 }
             }
         };
-        client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request.ToString())), WebSocketMessageType.Text, true, CancellationToken.None);
-        Logging.Log("Sent function call result: " + result, sessionId, LogType.System);
-
-        request = new JObject
+        try
         {
-            { "type", "response.create" }
-        };
-        client.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request.ToString())), WebSocketMessageType.Text, true, CancellationToken.None);
+            await SendMessageAsync(Encoding.UTF8.GetBytes(request.ToString()), CancellationToken.None);
+            Logging.Log("Sent function call result: " + result, sessionId, LogType.System);
+
+            request = new JObject
+            {
+                { "type", "response.create" }
+            };
+            await SendMessageAsync(Encoding.UTF8.GetBytes(request.ToString()), CancellationToken.None);
+        }
+        catch (Exception e)
+        {
+            Logging.Log("SendFunctionCallResult exception: " + e.Message, sessionId, LogType.Error);
+        }
+    }
+
+    /// <summary>Sends one text message: the socket takes one send at a time, and the audio loop sends too.</summary>
+    private async Task SendMessageAsync(byte[] message, CancellationToken token)
+    {
+        await sendLock.WaitAsync(token);
+        try
+        {
+            await client.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Text, true, token);
+        }
+        finally
+        {
+            sendLock.Release();
+        }
     }
 
     private string BuildMcpMethodWithParameters(string methodName, JObject parameters)
     {
-        var segments = new List<string>();
-        foreach (var prop in parameters.Properties())
-        {
-            segments.Add(prop.Name);
-            segments.Add(prop.Value.ToString());
-        }
-        return methodName + "{" + string.Join(",", segments) + "}";
+        return methodName + parameters.ToString(Newtonsoft.Json.Formatting.None);
     }
 
     public async void AddAudioBytesToInputQueue(byte[] audioBytes)
@@ -918,14 +948,14 @@ public class AIControllerRealtimeAPI
 
     private async Task SendAudioLoop()
     {
-        while (client.State == WebSocketState.Open)
+        while (client?.State == WebSocketState.Open)
         {
             if (inputAudioQueue.TryDequeue(out var audioData))
             {
                 var base64 = Convert.ToBase64String(audioData);
                 JObject data = new JObject { { "type", "input_audio_buffer.append" }, { "audio", base64 } };
                 var item = Encoding.UTF8.GetBytes(data.ToString());
-                await client.SendAsync(new ArraySegment<byte>(item), WebSocketMessageType.Text, true, CancellationToken.None);
+                await SendMessageAsync(item, CancellationToken.None);
             }
             else
             {
@@ -1173,7 +1203,7 @@ public class AIControllerRealtimeAPI
 		isProcessingOutputQueue = true;
 		Logging.Log("Starting audio queue processing", sessionId, LogType.System);
 
-		while (client != null && client.State == WebSocketState.Open)
+		while (client?.State == WebSocketState.Open)
         {
             int byteCount = 0;
 			
@@ -1234,7 +1264,7 @@ public class AIControllerRealtimeAPI
 		isProcessingOutputQueue = true;
 		Logging.Log("Starting audio queue processing", sessionId, LogType.System);
 
-		while (client != null && client.State == WebSocketState.Open)
+		while (client?.State == WebSocketState.Open)
 		{
 			if (outputAudioQueueThread.Count >= MaxOutputQueueSize)
 			{

@@ -27,8 +27,8 @@ public class RealtimeTests
     {
         using var phone = await Started(config => config["MCP-URL"] = "http://localhost:3000/mcp");
         Assert.Contains("MCP tools: reverse_text, add_numbers", phone.Log);
-        phone.Call("0403", "reverse_text Hallo Welt");
-        Assert.Equal(new[] { "Hallo", "Ergebnis: tleW ollaH" }, await phone.Heard("0403"));
+        phone.Call("0403", "reverse_text Hallo, Welt");
+        Assert.Equal(new[] { "Hallo", "Ergebnis: tleW ,ollaH" }, await phone.Heard("0403"));
         Assert.Contains("\"action\":\"MCPCall\"", await phone.CallLog());
     }
 }

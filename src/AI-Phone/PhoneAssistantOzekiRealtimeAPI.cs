@@ -430,6 +430,8 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         if (recorder != null)
         {
             recorder.Stop();
+            connector.Disconnect(phoneCallAudioReceiver, recorder);
+            recorder.DataReceived -= DataReceived;
             recorder.Dispose();
         }
         if (voiceRecordingStream != null)
@@ -941,6 +943,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
                     await Task.Delay(100);
                 }
                 mp3Player.Stop();
+                connector.Disconnect(mp3Player, mediaSender);
                 mp3Player.Dispose();
                 await Task.Delay(100);
             }
@@ -961,6 +964,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
                     await Task.Delay(100);
                 }
                 wavPlayer.Stop();
+                connector.Disconnect(wavPlayer, mediaSender);
                 wavPlayer.Dispose();
                 await Task.Delay(100);
             }
@@ -1036,7 +1040,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             string subFolder = Path.Combine(folder, "KatjaWAV");
             for (int i = 1; i <= 10; i++)
             {
-                customFile = Path.Combine(subFolder, "warte-" + i + ".mp3");
+                customFile = Path.Combine(subFolder, "warte-" + i + ".wav");
                 if (File.Exists(customFile))
                 {
                     filePaths.Add(customFile);
@@ -1235,7 +1239,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         {
             if (aiController.GetForwardingThroughOpenAITools())
             {
-                aiController.OnContactPersonDidNotAnswer();
+                await aiController.OnContactPersonDidNotAnswer();
             }
             else
             {
@@ -1358,7 +1362,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
                 {
                     this.call2.HangUp();
                 }
-                this.call2.CallStateChanged -= CallStateChanged;
+                this.call2.CallStateChanged -= CallStateChanged2;
                 this.call2.TransferStateChanged -= TransferStateChanged;
                 this.call2.CallTypeChanged -= CallTypeChanged;
                 this.call2.Forwarding -= Forwarding;
@@ -1761,7 +1765,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         bool success = call2.Start();
         Logging.Log("call2 Started: " + success, LogType.System);
 
-        return true;
+        return success;
     }
 
     public async Task<bool> BlindTransferThroughTools(string destination)
@@ -1799,19 +1803,10 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         {
             // If we have a JSON object with parameters, extract the method name and parameters
             string methodName = fulCall.Substring(0, jsonStart);
-            string jsonString = fulCall.Substring(jsonStart + 1, fulCall.Length - jsonStart - 2);
+            string jsonString = fulCall.Substring(jsonStart);
 
-            // Simple parsing of parameters
-            string[] parameters = jsonString.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            var parameterDictionary = new Dictionary<string, string>();
-
-            // For each parameter, try to extract key-value pairs
-            for (int i = 0; i < parameters.Length - 1; i += 2)
-            {
-                string key = parameters[i].Trim();
-                string value = parameters[i + 1].Trim();
-                parameterDictionary[key] = value;
-            }
+            // The parameters as key-value pairs
+            var parameterDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonString);
 
             // Convert the dictionary to JSON string
             string jsonOptions = JsonSerializer.Serialize(parameterDictionary);

@@ -54,11 +54,12 @@ namespace Ozeki.Media
         public int Channels { get; }
     }
 
-    /// <summary>Something that sends audio; MediaConnector.Connect adds sinks to it.</summary>
+    /// <summary>Something that sends audio; MediaConnector.Connect adds sinks to it, Disconnect removes them.</summary>
     public abstract class AudioSource : IDisposable
     {
         readonly List<AudioSink> sinks = new List<AudioSink>();
         internal void AddSink(AudioSink sink) { lock (sinks) if (sink != null && !sinks.Contains(sink)) sinks.Add(sink); }
+        internal void RemoveSink(AudioSink sink) { lock (sinks) sinks.Remove(sink); }
         internal AudioSink[] Sinks { get { lock (sinks) return sinks.ToArray(); } }
         public virtual void Dispose() { }
     }
@@ -73,6 +74,7 @@ namespace Ozeki.Media
     public class MediaConnector : IDisposable
     {
         public bool Connect(AudioSource source, AudioSink sink) { source?.AddSink(sink); return source != null && sink != null; }
+        public bool Disconnect(AudioSource source, AudioSink sink) { source?.RemoveSink(sink); return source != null && sink != null; }
         public void Dispose() { }
     }
 
