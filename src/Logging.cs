@@ -32,6 +32,11 @@ public static class Logging
         Log("[" + id + "] " + message, type);
     }
 
+    public static void Log(string message, string id, LogType type)
+    {
+        Log("[" + id + "] " + message, type);
+    }
+
     public static void AddCallLog(string text, string caller, Action action)
     {
         lock (callLogs)

@@ -24,6 +24,7 @@ namespace ai_phone_service.Sip
 
         private readonly ConcurrentQueue<short> _pcmQueue = new ConcurrentQueue<short>();
         private System.Threading.Timer _timer;
+        private readonly object _tickLock = new object();
         private bool _paused = true;
         private bool _closed;
         private AudioFormat _format;
@@ -40,7 +41,8 @@ namespace ai_phone_service.Sip
         public TtsAudioSource()
         {
             _format = new AudioFormat(AudioCodecsEnum.PCMA, 8, SampleRateHz, 1, null);
-            _timer = new System.Threading.Timer(_ => Tick(), null, Timeout.Infinite, Timeout.Infinite);
+            // A late tick can overlap the next one; ticks run one at a time so samples and frames stay in order.
+            _timer = new System.Threading.Timer(_ => { lock (_tickLock) Tick(); }, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public event EncodedSampleDelegate OnAudioSourceEncodedSample;
@@ -107,6 +109,7 @@ namespace ai_phone_service.Sip
 
             var encoded = _encoder.EncodeAudio(samples, _format);
             OnAudioSourceEncodedSample?.Invoke((uint)SamplesPerFrame, encoded);
+            OnAudioSourceEncodedFrameReady?.Invoke(new EncodedAudioFrame(-1, _format, (uint)FrameMs, encoded));
         }
 
         public Task StartAudio()

@@ -70,6 +70,7 @@ public class OutboundCallController
             long currentTimestamp = DateTime.Now.Ticks / 10000;
             if ((currentTimestamp - lastUpdateCallDataTimestamp) > updateCallListInterval)
             {
+                JSONNode previousCallData = callData;
                 callData = await GetCallData();
                 while (callData == null)
                 {
@@ -77,6 +78,21 @@ public class OutboundCallController
                     
                     await Task.Delay(10000);
                     callData = await GetCallData();
+                }
+
+                // Keep the local attempt counters of the callees across list refreshes
+                for (int i = 0; previousCallData != null && i < callData["callees"]!.Count; i++)
+                {
+                    JSONNode callee = callData["callees"]![i]!;
+                    for (int j = 0; j < previousCallData["callees"]!.Count; j++)
+                    {
+                        JSONNode previous = previousCallData["callees"]![j]!;
+                        if (previous["number"].Value == callee["number"].Value && previous["callCount"].AsInt > callee["callCount"].AsInt)
+                        {
+                            callee["callCount"] = previous["callCount"];
+                            callee["lastCallAttemptTimestamp"] = previous["lastCallAttemptTimestamp"];
+                        }
+                    }
                 }
 
                 maxWaitTimeForCalleeToAnswer = Config.GetMaxWaitTimeForCalleeToAnswer();

@@ -354,11 +354,9 @@ namespace ai_phone_service.Sip
                 OutboundProxy = await ResolveOutboundProxyAsync(_options.OutboundProxy);
             }
 
-            var route = _options.Transport == SipTransport.Udp
-                ? _options.Server
-                : BuildRoutableHost(_options.Server);
+            var route = BuildRoutableHost(_options.Server);
             Logging.Log(
-                $"Register target: registrar={route}{(_options.Transport == SipTransport.Udp ? ":" + _options.Port : "")}, " +
+                $"Register target: registrar={route}, " +
                 $"outboundProxy={OutboundProxy?.ToString() ?? "none"}, transport={_options.Transport}, expiry={_options.ExpirySeconds}",
                 LogType.System);
             _registrationAgent = new SIPRegistrationUserAgent(
@@ -528,9 +526,7 @@ namespace ai_phone_service.Sip
         /// <summary>Build "sip:user@host" for outbound calls.</summary>
         public string BuildTargetUri(string userPart, string server)
         {
-            var host = _options.Transport == SipTransport.Udp
-                ? server
-                : BuildRoutableHost(server);
+            var host = BuildRoutableHost(server);
             return $"sip:{userPart}@{host}";
         }
 
