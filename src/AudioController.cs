@@ -351,7 +351,7 @@ public class AudioController {
 
 					recognizer.Recognized += (s, e) => {
 						if (e.Result.Reason == ResultReason.RecognizedSpeech) {
-							recognizedText = e.Result.Text;
+							recognizedText = recognizedText + e.Result.Text + " ";
 						}
 						else if (e.Result.Reason == ResultReason.NoMatch) {
 							Logging.Log("No speech could be recognized.", LogType.System);
@@ -647,7 +647,7 @@ public class AudioController {
 
 	public async Task ConvertTextToSpeechAsync(string inputText, string audioFilePath, User user) {
 		
-		HttpClient httpClient = new HttpClient();
+		using HttpClient httpClient = new HttpClient();
 		string apiUrl = Config.GetOpenAIURL() + "/v1/audio/speech";
 		string openAI_Key = user.getConfigValue("OpenAI-ApiKey");
 		
@@ -666,7 +666,7 @@ public class AudioController {
 		};
 		var jsonPayload = new StringContent(JsonConvert.SerializeObject(_data), Encoding.UTF8, "application/json");
 
-		HttpResponseMessage response = await httpClient.PostAsync(apiUrl, jsonPayload);
+		using HttpResponseMessage response = await httpClient.PostAsync(apiUrl, jsonPayload);
 
 		if (response.IsSuccessStatusCode) {
 			using (var audioStream = await response.Content.ReadAsStreamAsync()) {

@@ -323,6 +323,8 @@ public class FlowiseAssistant : ISoftphoneProgram
         if (recorder != null)
         {
             recorder.Stop();
+            connector.Disconnect(phoneCallAudioReceiver, recorder);
+            recorder.DataReceived -= DataReceived;
             recorder.Dispose();
         }
 
@@ -533,61 +535,68 @@ public class FlowiseAssistant : ISoftphoneProgram
             recorder.Pause();
         }
 
-        string voiceInputText = "";
-
-        if (STTService == "microsoft")
+        try
         {
-            await PlayWaitAudio(false);
-            await Task.Delay(50);
-            await audioController.StopSpeechTranscription();
+            string voiceInputText = "";
 
-            while (AudioIsStreaming())
+            if (STTService == "microsoft")
             {
+                await PlayWaitAudio(false);
                 await Task.Delay(50);
+                await audioController.StopSpeechTranscription();
+
+                while (AudioIsStreaming())
+                {
+                    await Task.Delay(50);
+                }
+
+                if (!IsCallActive()) { return; }
+
+                voiceInputText = audioController.recognizedText;
+                Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
             }
-
-            if (!IsCallActive()) { return; }
-
-            voiceInputText = audioController.recognizedText;
-            Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
-        }
-        else
-        {
-            if (!IsCallActive()) { return; }
-
-            if (voiceRecordingStream != null)
+            else
             {
-                voiceRecordingStream.Close();
-                voiceRecordingStream.Dispose();
-            }
+                if (!IsCallActive()) { return; }
 
-            await PlayWaitAudio(false);
-            await Task.Delay(50);
-            voiceInputText = await aiController.ConvertSpeechToText(voiceRecordingFile);
+                if (voiceRecordingStream != null)
+                {
+                    voiceRecordingStream.Close();
+                    voiceRecordingStream.Dispose();
+                }
 
-            Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
-
-            // Wait until audio file is played
-            while (AudioIsStreaming())
-            {
+                await PlayWaitAudio(false);
                 await Task.Delay(50);
+                voiceInputText = await aiController.ConvertSpeechToText(voiceRecordingFile);
+
+                Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
+
+                // Wait until audio file is played
+                while (AudioIsStreaming())
+                {
+                    await Task.Delay(50);
+                }
+
+                if (deleteAudioFiles && File.Exists(voiceRecordingFile)) { File.Delete(voiceRecordingFile); }
+
+                if (!IsCallActive()) { return; }
             }
 
-            if (deleteAudioFiles && File.Exists(voiceRecordingFile)) { File.Delete(voiceRecordingFile); }
+            bool speechRecognizedIsNotValid = voiceInputText.Contains("Untertitel im Auftrag des ZDF") || voiceInputText.Contains("Copyright WDR 2021");
 
-            if (!IsCallActive()) { return; }
+            if (!string.IsNullOrWhiteSpace(voiceInputText) && !speechRecognizedIsNotValid)
+            {
+
+                await SendChatRequest(voiceInputText);
+            }
+            else
+            {
+                await PlayAudio(Path.Combine(Tools.applicationInstallPath, "speech/entschuldige-ich-konnte-deine-anfrage-nicht-verstehen.mp3"), false);
+            }
         }
-
-        bool speechRecognizedIsNotValid = voiceInputText.Contains("Untertitel im Auftrag des ZDF") || voiceInputText.Contains("Copyright WDR 2021");
-
-        if (!string.IsNullOrWhiteSpace(voiceInputText) && !speechRecognizedIsNotValid)
+        catch (Exception e)
         {
-
-            await SendChatRequest(voiceInputText);
-        }
-        else
-        {
-            await PlayAudio(Path.Combine(Tools.applicationInstallPath, "speech/entschuldige-ich-konnte-deine-anfrage-nicht-verstehen.mp3"), false);
+            Logging.Log("OnRecordingEnd exception: " + e.Message, LogType.Error);
         }
 
         // Check that call is still active
@@ -705,6 +714,7 @@ public class FlowiseAssistant : ISoftphoneProgram
                     await Task.Delay(100);
                 }
                 mp3Player.Stop();
+                connector.Disconnect(mp3Player, mediaSender);
                 mp3Player.Dispose();
                 await Task.Delay(100);
             }
@@ -726,6 +736,7 @@ public class FlowiseAssistant : ISoftphoneProgram
                     await Task.Delay(100);
                 }
                 wavPlayer.Stop();
+                connector.Disconnect(wavPlayer, mediaSender);
                 wavPlayer.Dispose();
                 await Task.Delay(100);
             }
@@ -828,7 +839,7 @@ public class FlowiseAssistant : ISoftphoneProgram
 
             for (int i = 1; i <= 10; i++)
             {
-                string speechFile = Path.Combine(speechDir, "warte-" + i.ToString() + ".mp3");
+                string speechFile = Path.Combine(speechDir, "warte-" + i.ToString() + ".wav");
                 if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
                 else
                 {
@@ -962,7 +973,7 @@ public class FlowiseAssistant : ISoftphoneProgram
         {
             wasReceivingData = isReceivingData;
 
-            if (callState == Ozeki.VoIP.CallState.InCall)
+            if (call.CallState == Ozeki.VoIP.CallState.InCall)
             {
                 validateReceivingAudioDataTimer = 0;
 

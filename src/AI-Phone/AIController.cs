@@ -202,6 +202,10 @@ using System.Runtime.CompilerServices;
                     {
                         isCompleted = true;
                     }
+                    else if (status == "failed" || status == "cancelled" || status == "expired")
+                    {
+                        timer = 0;
+                    }
                     Logging.Log("Status: " + status, LogType.Info);
                 }
 

@@ -368,6 +368,8 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
     public void Reset() {
         if (recorder != null) {
             recorder.Stop();
+            connector.Disconnect(phoneCallAudioReceiver, recorder);
+            recorder.DataReceived -= DataReceived;
             recorder.Dispose();
         }
         if (voiceRecordingStream != null) {
@@ -612,57 +614,61 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
             recorder.Pause();
         }
 
-        string voiceInputText = "";
+        try {
+            string voiceInputText = "";
 
-        if (STTService == "microsoft") {
-            await PlayWaitAudio(false); /* play during speech recognition */
-            await Task.Delay(50);
-            await audioController.StopSpeechTranscription();
-            while (AudioIsStreaming()) {
+            if (STTService == "microsoft") {
+                await PlayWaitAudio(false); /* play during speech recognition */
                 await Task.Delay(50);
-            }
+                await audioController.StopSpeechTranscription();
+                while (AudioIsStreaming()) {
+                    await Task.Delay(50);
+                }
 
-            if (!IsCallActive()) {
-                return;
-            }
+                if (!IsCallActive()) {
+                    return;
+                }
 
-            voiceInputText = audioController.recognizedText;
-            Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
-        } else {
+                voiceInputText = audioController.recognizedText;
+                Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
+            } else {
 
-            if (!IsCallActive()) {
-                return;
-            }
+                if (!IsCallActive()) {
+                    return;
+                }
 
-            if (voiceRecordingStream != null) {
-                voiceRecordingStream.Close();
-                voiceRecordingStream.Dispose();
-            }
-            await PlayWaitAudio(false); /* play during speech recognition */
-            await Task.Delay(50);
-
-            voiceInputText = await aiController.ConvertSpeechToText(voiceRecordingFile);
-            Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
-
-            while (AudioIsStreaming()) {
+                if (voiceRecordingStream != null) {
+                    voiceRecordingStream.Close();
+                    voiceRecordingStream.Dispose();
+                }
+                await PlayWaitAudio(false); /* play during speech recognition */
                 await Task.Delay(50);
+
+                voiceInputText = await aiController.ConvertSpeechToText(voiceRecordingFile);
+                Logging.AddCallLog(voiceInputText, caller, Action.UserRecognizedText);
+
+                while (AudioIsStreaming()) {
+                    await Task.Delay(50);
+                }
+
+                if (deleteAudioFiles && File.Exists(voiceRecordingFile)) {
+                    File.Delete(voiceRecordingFile);
+                }
+
+                if (!IsCallActive()) {
+                    return;
+                }
             }
 
-            if (deleteAudioFiles && File.Exists(voiceRecordingFile)) {
-                File.Delete(voiceRecordingFile);
+            bool isInvalid = voiceInputText.Contains("Untertitel im Auftrag des ZDF") || voiceInputText.Contains("Copyright WDR 2021");
+
+            if (!string.IsNullOrWhiteSpace(voiceInputText) && !isInvalid) {
+                await SendChatRequest(voiceInputText);
+            } else {
+                await PlayAudio(Path.Combine(Tools.applicationInstallPath, "speech/entschuldige-ich-konnte-deine-anfrage-nicht-verstehen.mp3"), false);
             }
-
-            if (!IsCallActive()) {
-                return;
-            }
-        }
-
-        bool isInvalid = voiceInputText.Contains("Untertitel im Auftrag des ZDF") || voiceInputText.Contains("Copyright WDR 2021");
-
-        if (!string.IsNullOrWhiteSpace(voiceInputText) && !isInvalid) {
-            await SendChatRequest(voiceInputText);
-        } else {
-            await PlayAudio(Path.Combine(Tools.applicationInstallPath, "speech/entschuldige-ich-konnte-deine-anfrage-nicht-verstehen.mp3"), false);
+        } catch (Exception e) {
+            Logging.Log("OnRecordingEnd exception: " + e.Message, LogType.Error);
         }
 
         if (!IsCallActive()) {
@@ -1111,6 +1117,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                     await Task.Delay(100);
                 }
                 mp3Player.Stop();
+                connector.Disconnect(mp3Player, mediaSender);
                 mp3Player.Dispose();
                 await Task.Delay(100);
             } else if (extension.Contains(".wav")) {
@@ -1125,6 +1132,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                     await Task.Delay(100);
                 }
                 wavPlayer.Stop();
+                connector.Disconnect(wavPlayer, mediaSender);
                 wavPlayer.Dispose();
                 await Task.Delay(100);
             }
@@ -1179,16 +1187,18 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
 
         string directoryName = Path.GetDirectoryName(filePath);
         string voiceDirectoryName;
+        string voiceExtension = ".mp3";
         if (ttsService == "openAI") {
             voiceDirectoryName = Path.Combine(directoryName, "Nova");
         } else if (!audioController.convertWavToMP3) {
             voiceDirectoryName = Path.Combine(directoryName, "KatjaWAV");
+            voiceExtension = ".wav";
         } else {
             voiceDirectoryName = Path.Combine(directoryName, "KatjaMP3");
         }
 
         for (int i = 1; i <= 10; i++) {
-            string fileToSpeak = Path.Combine(voiceDirectoryName, $"warte-{i}.mp3");
+            string fileToSpeak = Path.Combine(voiceDirectoryName, $"warte-{i}{voiceExtension}");
             if (!File.Exists(fileToSpeak)) {
                 fileToSpeak = Path.Combine(directoryName, $"warte-{i}.mp3");
             }
@@ -1282,7 +1292,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
 
             wasReceivingData = isReceivingData;
 
-            if (callState == CallState.InCall) {
+            if (call.CallState == CallState.InCall) {
                 validateReceivingAudioDataTimer = 0.0;
                 isReceivingAudioData = true;
             }
@@ -1434,7 +1444,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                 call2.CallState == CallState.InCall) {
                     call2.HangUp();
                 }
-                call2.CallStateChanged -= CallStateChanged;
+                call2.CallStateChanged -= CallStateChanged2;
                 call2.TransferStateChanged -= TransferStateChanged;
                 call2.CallTypeChanged -= CallTypeChanged;
                 call2.Forwarding -= Forwarding;

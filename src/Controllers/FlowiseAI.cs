@@ -45,7 +45,10 @@ public static class FlowiseAI
         }
 
         Logging.Log("Flowise response: " + answer, LogType.LLM);
-        dialog.Add(new Message("Assistant", answer));
+        if (!string.IsNullOrWhiteSpace(answer))
+        {
+            dialog.Add(new Message("Assistant", answer));
+        }
         return answer;
     }
 

@@ -84,7 +84,10 @@ public static class N8NController
         Logging.Log(answer, LogType.LLM);
         Logging.Log("----------------------------------------", LogType.LLM);
 
-        dialog.Add(new Message("Assistant", answer));
+        if (!string.IsNullOrWhiteSpace(answer))
+        {
+            dialog.Add(new Message("Assistant", answer));
+        }
 
         return answer;
     }
