@@ -70,4 +70,17 @@ public class ConversationTests
         Assert.Equal(new[] { "Hallo", "Sie sagten: Guten Tag" }, await phone.Heard("0306"));
         Assert.Contains("POST /api/v1/prediction/ -> 200", phone.Log);
     }
+
+    [Fact]
+    public async Task FlowiseAssistantListensAgainWhenSpeechToTextFails()
+    {
+        var userData = Phone.UserConfig();
+        userData["programType"] = "FlowiseAssistant";
+        userData["TTS-Service"] = "microsoft";
+        using var phone = await Phone.Start(Phone.UserConfig(), Phone.PutOnBackend(userData), "http://localhost:9");
+        await phone.WaitForLog("Registration succeeded - Online!");
+        phone.Call("0307", "Guten Tag", "Hallo");
+        await phone.Heard("0307");
+        Assert.Equal(2, phone.Log.Split("Capturing voice").Length - 1);
+    }
 }

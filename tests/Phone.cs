@@ -66,8 +66,8 @@ public sealed class Phone : IDisposable
         return config;
     }
 
-    /// <summary>Writes the install files (config.json names the user key, if any) and starts the program through Worker.</summary>
-    public static async Task<Phone> Start(JSONNode userConfig, string userKey = "")
+    /// <summary>Writes the install files (config.json names the user key, if any, and the OpenAI address) and starts the program through Worker.</summary>
+    public static async Task<Phone> Start(JSONNode userConfig, string userKey = "", string openAIURL = "http://localhost:3000")
     {
         await StartServices();
         foreach (var (field, value) in configDefaults)
@@ -77,7 +77,7 @@ public sealed class Phone : IDisposable
         var phone = new Phone();
         Environment.SetEnvironmentVariable("OZEKI_CALLS_DIR", phone.Calls);
         File.WriteAllText(Path.Combine(Tools.applicationInstallPath, "config.json"),
-            "{\"UserKey\":\"" + userKey + "\",\"ApiURL\":\"http://localhost:3000/api/user/\",\"OpenAIURL\":\"http://localhost:3000\"}");
+            "{\"UserKey\":\"" + userKey + "\",\"ApiURL\":\"http://localhost:3000/api/user/\",\"OpenAIURL\":\"" + openAIURL + "\"}");
         File.WriteAllText(Path.Combine(Tools.applicationInstallPath, "user-config.json"), userConfig.ToString());
         await phone.worker.LoadUserData();
         phone.worker.LoadProgram();
