@@ -100,7 +100,7 @@ public static class Tools
         }
         catch (Exception e)
         {
-           
+            Logging.Log(e.Message, LogType.Error);
         }
 
 
