@@ -63,7 +63,7 @@ public class AIControllerRealtimeAPI
     private bool usingMCP = false;
     private string temporaryCallIdForTheCallFunction = "-1";
     private float temperature = 0.6f;
-    private float speedOfSpeach = 1f;
+    private float speedOfSpeech = 1f;
     private string transcriptionLanguage = "de";
     private List<string> mcpToolsToUse = new List<string>();
     private readonly object turnLock = new object();
@@ -72,7 +72,7 @@ public class AIControllerRealtimeAPI
     private readonly Dictionary<int, Turn> turns = new Dictionary<int, Turn>();
     private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
 
-    public AIControllerRealtimeAPI(PhoneAssistantOzekiRealtimeAPI phoneAssistantOzeki, string apiKey, string prompt, bool forwardingThroughOpenAITools, bool usingMCP, float temperature, float speedOfSpeach, string transcriptionLanguage)
+    public AIControllerRealtimeAPI(PhoneAssistantOzekiRealtimeAPI phoneAssistantOzeki, string apiKey, string prompt, bool forwardingThroughOpenAITools, bool usingMCP, float temperature, float speedOfSpeech, string transcriptionLanguage)
     {
         audioResponseFilePath = System.IO.Path.Combine(Tools.applicationDataPath, audioResponseFileName);
         this.phoneAssistantOzeki = phoneAssistantOzeki;
@@ -81,7 +81,7 @@ public class AIControllerRealtimeAPI
         this.forwardingThroughOpenAITools = forwardingThroughOpenAITools;
         this.usingMCP = usingMCP;
         this.temperature = temperature;
-        this.speedOfSpeach = speedOfSpeach;
+        this.speedOfSpeech = speedOfSpeech;
         this.transcriptionLanguage = transcriptionLanguage;
 
         int chunkS = Config.GetChunkSize();
@@ -594,7 +594,7 @@ public class AIControllerRealtimeAPI
                     { "turn_detection", new JObject { { "type", "server_vad" }, { "interrupt_response", true }, { "silence_duration_ms", 800 }, { "threshold", 0.7f } } },
                     { "voice", Config.GetVoice() },
                     { "temperature", temperature },
-                    { "speed", speedOfSpeach },
+                    { "speed", speedOfSpeech },
                     { "max_response_output_tokens", 4096 },
                     { "modalities", new JArray("text", "audio") },
                     { "input_audio_format", "pcm16" },

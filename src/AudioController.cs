@@ -34,7 +34,7 @@ public class AudioController {
 
 	// internal 
 	private int updateFPS = 30;
-	private double updateIntervall = 1;
+	private double updateInterval = 1;
 	public bool updateLoopIsRunning = false;
 	public double volume = 0;
 	public bool shouldCalcVolumeThreshold = true;
@@ -215,11 +215,11 @@ public class AudioController {
 		}
 
 		updateTimer += deltaTime;
-		updateIntervall = 1.0 / updateFPS;
+		updateInterval = 1.0 / updateFPS;
 
-		if (updateIntervall > 0) {
-			while (updateTimer >= updateIntervall) {
-				updateTimer -= updateIntervall;
+		if (updateInterval > 0) {
+			while (updateTimer >= updateInterval) {
+				updateTimer -= updateInterval;
 			}
 		}
 	}

@@ -41,7 +41,7 @@ public class FlowiseAssistant : ISoftphoneProgram
 
     private int updateFPS = 30;
     private double updateTimer = 0;
-    private double updateIntervall = 1;
+    private double updateInterval = 1;
     private bool updateLoopIsRunning = true;
 
     private bool useMicrophone = false;
@@ -811,7 +811,7 @@ public class FlowiseAssistant : ISoftphoneProgram
 
     public string GetWaitSpeechFile(string filePath)
     {
-        List<string> filesExits = new List<string>();
+        List<string> existingFiles = new List<string>();
 
         string TTSService = user.GetTTSService();
 
@@ -824,11 +824,11 @@ public class FlowiseAssistant : ISoftphoneProgram
             for (int i = 1; i <= 10; i++)
             {
                 string speechFile = Path.Combine(speechDir, "warte-" + i.ToString() + ".mp3");
-                if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
+                if (File.Exists(speechFile)) { existingFiles.Add(speechFile); }
                 else
                 {
                     speechFile = Path.Combine(dirName, "warte-" + i.ToString() + ".mp3");
-                    if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
+                    if (File.Exists(speechFile)) { existingFiles.Add(speechFile); }
                 }
             }
 
@@ -840,11 +840,11 @@ public class FlowiseAssistant : ISoftphoneProgram
             for (int i = 1; i <= 10; i++)
             {
                 string speechFile = Path.Combine(speechDir, "warte-" + i.ToString() + ".wav");
-                if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
+                if (File.Exists(speechFile)) { existingFiles.Add(speechFile); }
                 else
                 {
                     speechFile = Path.Combine(dirName, "warte-" + i.ToString() + ".mp3");
-                    if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
+                    if (File.Exists(speechFile)) { existingFiles.Add(speechFile); }
                 }
             }
 
@@ -856,24 +856,20 @@ public class FlowiseAssistant : ISoftphoneProgram
             for (int i = 1; i <= 10; i++)
             {
                 string speechFile = Path.Combine(speechDir, "warte-" + i.ToString() + ".mp3");
-                if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
+                if (File.Exists(speechFile)) { existingFiles.Add(speechFile); }
                 else
                 {
                     speechFile = Path.Combine(dirName, "warte-" + i.ToString() + ".mp3");
-                    if (File.Exists(speechFile)) { filesExits.Add(speechFile); }
+                    if (File.Exists(speechFile)) { existingFiles.Add(speechFile); }
                 }
             }
         }
 
-        if (filesExits.Count > 0)
+        if (existingFiles.Count > 0)
         {
             Random random = new Random();
-            int index = random.Next(filesExits.Count);
-            string speechFile = filesExits[index];
-
-
-
-            return speechFile;
+            int index = random.Next(existingFiles.Count);
+            return existingFiles[index];
         }
 
         return filePath;
@@ -953,12 +949,12 @@ public class FlowiseAssistant : ISoftphoneProgram
 
 
         updateTimer += deltaTime;
-        updateIntervall = (1.0f / updateFPS);
-        if (updateIntervall > 0)
+        updateInterval = (1.0f / updateFPS);
+        if (updateInterval > 0)
         {
-            while (updateTimer >= updateIntervall)
+            while (updateTimer >= updateInterval)
             {
-                updateTimer -= updateIntervall;
+                updateTimer -= updateInterval;
                 if (call != null)
                 {
                     UpdateCallState();

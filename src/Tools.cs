@@ -73,8 +73,8 @@ public static class Tools
         {
             Directory.CreateDirectory(audioFolder);
         }
-        var lsAuidoFiles = Directory.GetFiles(audioFolder);
-        foreach (var file in lsAuidoFiles)
+        var audioFiles = Directory.GetFiles(audioFolder);
+        foreach (var file in audioFiles)
         {
             File.Delete(file);
         }
@@ -444,11 +444,10 @@ public static class Tools
 
         using var aesAlgorithm = Aes.Create();
         var iv = encryptedData.Take(AesBlockByteSize).ToArray();
-        var encryored = encryptedData.Skip(AesBlockByteSize).ToArray();
+        var encrypted = encryptedData.Skip(AesBlockByteSize).ToArray();
         using var decryptor = aesAlgorithm.CreateDecryptor(key, iv);
-        var decrypted = decryptor.TransformFinalBlock(encryored, 0, encryored.Length);
-        var result = System.Text.Encoding.UTF8.GetString(decrypted);
-        return result;
+        var decrypted = decryptor.TransformFinalBlock(encrypted, 0, encrypted.Length);
+        return System.Text.Encoding.UTF8.GetString(decrypted);
     }
 
     private static byte[] GetKey(string password)

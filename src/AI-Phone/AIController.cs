@@ -57,14 +57,14 @@ using System.Runtime.CompilerServices;
         {
             Logging.Log("Loading knowledge file ...", LogType.System);
             await Task.Delay(300);
-            string defaultKnowlegdgeText = "{\"items\":[]}";
+            string defaultKnowledgeText = "{\"items\":[]}";
             string path = Path.Combine(Tools.applicationInstallPath, "knowledge/knowledge_content.json");
             if (File.Exists(path))
             {
                 knowledgeJson = JObject.Parse(File.ReadAllText(path));
             } else
             {
-                knowledgeJson = JObject.Parse(defaultKnowlegdgeText);
+                knowledgeJson = JObject.Parse(defaultKnowledgeText);
             }
             Logging.Log("Knowledge file loaded", LogType.System);
         }
@@ -390,9 +390,9 @@ using System.Runtime.CompilerServices;
             return result;
         }
 
-        public async Task<string> CreatChatCompletion(string text, string assistantDescription, User user)
+        public async Task<string> CreateChatCompletion(string text, string assistantDescription, User user)
         {
-            Logging.Log("CreatChatCompletion ...", LogType.Info);
+            Logging.Log("CreateChatCompletion ...", LogType.Info);
             long startTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
             var answer = "";
             try
@@ -425,15 +425,15 @@ using System.Runtime.CompilerServices;
                 Logging.Log(ex.Message, LogType.Error);
             }
             long stopTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
-            Logging.Log("CreatChatCompletion duration: " + (stopTime - startTime).ToString(), LogType.LLM);
+            Logging.Log("CreateChatCompletion duration: " + (stopTime - startTime).ToString(), LogType.LLM);
             return answer;
         }
 
-        public async Task<string> CreatChatCompletion(User user, string text, bool useAssistantDescription = true, bool saveDialog = true)
+        public async Task<string> CreateChatCompletion(User user, string text, bool useAssistantDescription = true, bool saveDialog = true)
         {
             int count = chatMessages.Count;
             string assistantDescription = useAssistantDescription || count == 0 ? user.config["Assistant-Description"].Value : chatMessages[0].Content;
-            var answer = await CreatChatCompletion(text, assistantDescription, user);
+            var answer = await CreateChatCompletion(text, assistantDescription, user);
             if (!saveDialog)
             {
                 chatMessages.RemoveRange(Math.Max(count, 1), chatMessages.Count - Math.Max(count, 1));

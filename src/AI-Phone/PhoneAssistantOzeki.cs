@@ -43,7 +43,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
     private bool isRecording = false;
     private bool isReceivingSpeech = false;
     private double updateTimer;
-    private double updateIntervall = 1.0;
+    private double updateInterval = 1.0;
     private bool updateLoopIsRunning = true;
 
     private bool useMicrophone = false;
@@ -740,7 +740,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
             /* KnowledgePrompt */
             if (aiController.UseKnowledge()) {
                 text = await aiController.AddKnowledge(text);
-                answer = await aiController.CreatChatCompletion(user, text, true, true);
+                answer = await aiController.CreateChatCompletion(user, text, true, true);
             }
 
             /* Assistant */
@@ -797,7 +797,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                 answer = await N8NController.SendRequest(text, sessionId, n8nUrl);
             } else {
                 Logging.Log("Sending request to ChatGPT", LogType.System);
-                answer = await aiController.CreatChatCompletion(user, message, true, true);
+                answer = await aiController.CreateChatCompletion(user, message, true, true);
             }
 
             if (!IsCallActive()) {
@@ -1267,11 +1267,11 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
         }
 
         updateTimer += deltaTime;
-        updateIntervall = 1.0 / updateFPS;
+        updateInterval = 1.0 / updateFPS;
 
-        if (updateIntervall > 0) {
-            while (updateTimer >= updateIntervall) {
-                updateTimer -= updateIntervall;
+        if (updateInterval > 0) {
+            while (updateTimer >= updateInterval) {
+                updateTimer -= updateInterval;
                 if (call != null) {
                     UpdateCallState();
                 }

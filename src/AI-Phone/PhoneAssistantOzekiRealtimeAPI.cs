@@ -55,7 +55,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
     // States
     private double updateTimer = 0;
     private int updateFPS = 30;
-    double updateIntervall = 1d;
+    double updateInterval = 1d;
     private bool updateLoopIsRunning = true;
     bool useMicrophone = false;
     bool useSpeaker = false;
@@ -146,10 +146,10 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
                 }
             }
 
-            string promt = user.config["Assistant-Description"].Value;
+            string prompt = user.config["Assistant-Description"].Value;
             if (!string.IsNullOrWhiteSpace(user.promptXT))
             {
-                promt += "\n" + user.promptXT;
+                prompt += "\n" + user.promptXT;
             }
 
             bool forwardingThroughOpenAITools = false;
@@ -171,9 +171,9 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 
             float temperature = user.GetTemperature();
             float speedOfSpeech = user.GetSpeedOfSpeech();
-            string transciptionLanguage = user.GetTranscriptionLanguage();
+            string transcriptionLanguage = user.GetTranscriptionLanguage();
 
-            aiController = new AIControllerRealtimeAPI(this, openAIKey, promt, forwardingThroughOpenAITools, isUsingMCP, temperature, speedOfSpeech, transciptionLanguage);
+            aiController = new AIControllerRealtimeAPI(this, openAIKey, prompt, forwardingThroughOpenAITools, isUsingMCP, temperature, speedOfSpeech, transcriptionLanguage);
 
             await LoadIntroText();
 
@@ -1146,12 +1146,12 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         }
 
         updateTimer += deltaTime;
-        updateIntervall = 1d / updateFPS;
-        if (updateIntervall > 0)
+        updateInterval = 1d / updateFPS;
+        if (updateInterval > 0)
         {
-            while (this.updateTimer >= updateIntervall)
+            while (this.updateTimer >= updateInterval)
             {
-                updateTimer -= updateIntervall;
+                updateTimer -= updateInterval;
 
                 if(call != null)
                 {
@@ -1796,14 +1796,13 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 
         string result = "";
 
-        string fulCall = methodWithParameters;
         // Try to extract method name and parameters if it's in JSON format
-        int jsonStart = fulCall.IndexOf('{');
-        if (jsonStart > 0 && fulCall.EndsWith("}"))
+        int jsonStart = methodWithParameters.IndexOf('{');
+        if (jsonStart > 0 && methodWithParameters.EndsWith("}"))
         {
             // If we have a JSON object with parameters, extract the method name and parameters
-            string methodName = fulCall.Substring(0, jsonStart);
-            string jsonString = fulCall.Substring(jsonStart);
+            string methodName = methodWithParameters.Substring(0, jsonStart);
+            string jsonString = methodWithParameters.Substring(jsonStart);
 
             // The parameters as key-value pairs
             var parameterDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonString);

@@ -148,7 +148,7 @@ public class OutboundCallController
                     
                     if (string.IsNullOrWhiteSpace(introMessage))
                     {
-                        introMessage = await aiController.CreatChatCompletion(user, "Hallo");
+                        introMessage = await aiController.CreateChatCompletion(user, "Hallo");
                         outboundCallData["assistantIntro"] = introMessage;
 
                         introMessage = outboundCallData["assistantIntro"].Value;
