@@ -27,7 +27,7 @@ public class AudioController {
 	// settings
 	public bool convertWavToMP3 = true;
 	public int sampleRate = 48000;
-	public int bitRate = 16;
+	public int bitsPerSample = 16;
 	public float volumeSpeakingThreshold = 1f;
 	public float noVoiceVolume = 1f;
 	public double silenceDuration = 2d;
@@ -195,10 +195,10 @@ public class AudioController {
 		if (updateLoopIsRunning) return;
 		updateLoopIsRunning = true;
 
-		DateTime _previousGameTime = DateTime.Now;
+		DateTime previousUpdateTime = DateTime.Now;
 		while (updateLoopIsRunning) {
-			TimeSpan ts = DateTime.Now - _previousGameTime;
-			_previousGameTime += ts;
+			TimeSpan ts = DateTime.Now - previousUpdateTime;
+			previousUpdateTime += ts;
 			double deltaTimeMS = ts.TotalMilliseconds;
 			double deltaTime = deltaTimeMS / 1000.0;
 
@@ -477,8 +477,8 @@ public class AudioController {
 					
 					if (result.Reason == ResultReason.SynthesizingAudioCompleted) {
 						using (var audioDataStream = AudioDataStream.FromResult(result)) {
-							string textFilePath = Path.ChangeExtension(filePath, ".wav");
-							await audioDataStream.SaveToWaveFileAsync(textFilePath);
+							string wavFilePath = Path.ChangeExtension(filePath, ".wav");
+							await audioDataStream.SaveToWaveFileAsync(wavFilePath);
 						}
 					}
 					else {
@@ -488,10 +488,10 @@ public class AudioController {
 					// wav to mp3
 					if (Path.GetExtension(filePath) == ".mp3" || (convertWavToMP3 && Path.GetExtension(filePath) != ".mp3")) {
 						// Convert the WAV file to MP3
-						string textFilePath = Path.ChangeExtension(filePath, ".wav");
-						string wavFilePath = Path.ChangeExtension(filePath, ".mp3");
-						ConvertWavToMp3(textFilePath, wavFilePath);
-						if (File.Exists(wavFilePath)) { return wavFilePath; }
+						string wavFilePath = Path.ChangeExtension(filePath, ".wav");
+						string mp3FilePath = Path.ChangeExtension(filePath, ".mp3");
+						ConvertWavToMp3(wavFilePath, mp3FilePath);
+						if (File.Exists(mp3FilePath)) { return mp3FilePath; }
 					}
 				}
 			}

@@ -128,7 +128,7 @@ public static class CallerRouting
     internal static List<CallerRoute> LoadRoutes(User user, string logId = "")
     {
         List<CallerRoute> routes = new List<CallerRoute>();
-        string routingJson = ExtensionStateSettings.GetRawValue(user, SettingKey, out JSONArray lines);
+        string routingText = ExtensionStateSettings.GetRawValue(user, SettingKey, out JSONArray lines);
         string countryCode = GetCountryCode(user);
 
         // --- SOURCE LINES -------------------------------------------------------
@@ -168,7 +168,7 @@ public static class CallerRouting
         else
         {
             // Plain text: one rule per line, rules may also be separated by ','.
-            string normalized = routingJson.Replace("\\r\\n", "\n").Replace("\\n", "\n");
+            string normalized = routingText.Replace("\\r\\n", "\n").Replace("\\n", "\n");
             foreach (var raw in normalized.Split(['\r', '\n', ','], StringSplitOptions.RemoveEmptyEntries))
             {
                 string line = raw.Trim();

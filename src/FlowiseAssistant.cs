@@ -388,7 +388,7 @@ public class FlowiseAssistant : ISoftphoneProgram
         
 
         callRecordingFile = Path.Combine(Tools.applicationDataPath, string.Format($"audio/call-{ToFileNamePart(caller)}-{DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff")}.wav"));
-        recorder = new Ozeki.Media.WaveStreamRecorder(callRecordingFile, new Ozeki.Media.WaveFormat(audioController.sampleRate, audioController.bitRate, 1));
+        recorder = new Ozeki.Media.WaveStreamRecorder(callRecordingFile, new Ozeki.Media.WaveFormat(audioController.sampleRate, audioController.bitsPerSample, 1));
         recorder.DataReceived -= DataReceived;
         recorder.DataReceived += DataReceived;
         connector.Connect(phoneCallAudioReceiver, recorder);
@@ -896,12 +896,12 @@ public class FlowiseAssistant : ISoftphoneProgram
 
     private async void StartUpdateLoop()
     {
-        DateTime _previousGameTime = DateTime.Now;
+        DateTime previousUpdateTime = DateTime.Now;
         while (updateLoopIsRunning)
         {
-            TimeSpan time = DateTime.Now - _previousGameTime;
-            _previousGameTime += time;
-            double deltaTime = (double) time.TotalMilliseconds / 1000;
+            TimeSpan time = DateTime.Now - previousUpdateTime;
+            previousUpdateTime += time;
+            double deltaTime = time.TotalMilliseconds / 1000;
 
             Update(deltaTime);
             await Task.Delay(8);

@@ -454,9 +454,8 @@ public static class Tools
     {
         var passwordBytes = System.Text.Encoding.UTF8.GetBytes(password);
 
-        using var sha256Hash = MD5.Create();
-        var key = sha256Hash.ComputeHash(passwordBytes);
-        return key;
+        using var md5 = MD5.Create();
+        return md5.ComputeHash(passwordBytes);
     }
 
     private static byte[] GenerateRandomBytes(int numberOfBytes)

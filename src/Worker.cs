@@ -92,13 +92,13 @@ namespace ai_phone_service
 
         protected void ClearAppData()
         {
-            var version = Tools.GetPrefs("AppVersion", "");
+            var storedVersion = Tools.GetPrefs("AppVersion", "");
 
-            var contentVersion = this.GetType().Assembly.GetName().Version.ToString();
+            var currentVersion = this.GetType().Assembly.GetName().Version.ToString();
 
-            if (version != contentVersion)
+            if (storedVersion != currentVersion)
             {
-                Logging.Log("Clearing AppData, new App-Version: " + contentVersion, LogType.System);
+                Logging.Log("Clearing AppData, new App-Version: " + currentVersion, LogType.System);
 
                 // Clear old AppData and stats
                 string[] files = Directory.GetFiles(Tools.applicationDataPath);
@@ -111,7 +111,7 @@ namespace ai_phone_service
                     }
                 }
 
-                Tools.SavePrefs("AppVersion", contentVersion);
+                Tools.SavePrefs("AppVersion", currentVersion);
 
                 Tools.AddStatisticCount("AppStartCount");
             }

@@ -432,7 +432,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
             audioController.sampleRate = 48000;
         }
         callRecordingFile = Path.Combine(Tools.applicationDataPath, string.Format("audio/call-{0}-{1}.wav", ToFileNamePart(caller), DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff")));
-        recorder = new WaveStreamRecorder(callRecordingFile, new WaveFormat(audioController.sampleRate, audioController.bitRate, 1));
+        recorder = new WaveStreamRecorder(callRecordingFile, new WaveFormat(audioController.sampleRate, audioController.bitsPerSample, 1));
         recorder.DataReceived -= DataReceived;
         recorder.DataReceived += DataReceived; //event is fired when participant received data from party in raw byte format
         connector.Connect(phoneCallAudioReceiver, recorder);
@@ -1225,11 +1225,11 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
     }
 
     async void StartUpdateLoop() {
-        var _previousGameTime = DateTime.Now;
+        var previousUpdateTime = DateTime.Now;
         while (updateLoopIsRunning) {
-            var gameTime = DateTime.Now - _previousGameTime;
-            _previousGameTime += gameTime;
-            double elapsed = gameTime.TotalMilliseconds / 1000.0;
+            var timeSinceLastUpdate = DateTime.Now - previousUpdateTime;
+            previousUpdateTime += timeSinceLastUpdate;
+            double elapsed = timeSinceLastUpdate.TotalMilliseconds / 1000.0;
             Update(elapsed);
             await Task.Delay(8);
         }

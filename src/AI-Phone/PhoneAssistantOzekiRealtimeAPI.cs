@@ -507,7 +507,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             audioController.sampleRate = 48000;
         }
         callRecordingFile = System.IO.Path.Combine(Tools.applicationDataPath, string.Format("audio/call-{0}-{1}.wav", ToFileNamePart(caller), DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff")));
-        recorder = new WaveStreamRecorder(callRecordingFile, new WaveFormat(audioController.sampleRate, audioController.bitRate, 1));
+        recorder = new WaveStreamRecorder(callRecordingFile, new WaveFormat(audioController.sampleRate, audioController.bitsPerSample, 1));
         recorder.DataReceived -= new EventHandler<AudioDataReceivedArgs>(this.DataReceived);
         recorder.DataReceived += new EventHandler<AudioDataReceivedArgs>(this.DataReceived);
         connector.Connect(phoneCallAudioReceiver, recorder);
@@ -1100,12 +1100,12 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 
     private async void StartUpdateLoop()
     {
-        DateTime _previousGameTime = DateTime.Now;
+        DateTime previousUpdateTime = DateTime.Now;
         while (this.updateLoopIsRunning)
         {
-            TimeSpan gameTime = DateTime.Now - _previousGameTime;
-            _previousGameTime += gameTime;
-            var deltaTime = gameTime.TotalMilliseconds / 1000d;
+            TimeSpan timeSinceLastUpdate = DateTime.Now - previousUpdateTime;
+            previousUpdateTime += timeSinceLastUpdate;
+            var deltaTime = timeSinceLastUpdate.TotalMilliseconds / 1000d;
             Update(deltaTime);
             await Task.Delay(8);
         }
@@ -1808,14 +1808,14 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             var parameterDictionary = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(jsonString);
 
             // Convert the dictionary to JSON string
-            string jsonOptions = JsonSerializer.Serialize(parameterDictionary);
+            string parametersJson = JsonSerializer.Serialize(parameterDictionary);
 
             // Parse the JSON string into a JsonElement
-            JsonElement jsonObject = JsonSerializer.Deserialize<JsonElement>(jsonOptions);
+            JsonElement jsonObject = JsonSerializer.Deserialize<JsonElement>(parametersJson);
 
             Logging.Log("Method: " + methodName, LogType.System);
-            Logging.Log("Parameters: " + jsonOptions, LogType.System);
-            AddCallLog("Calling MCP Server - Method: " + methodName + ", Parameters: " + jsonOptions, caller, Action.MCPCall);
+            Logging.Log("Parameters: " + parametersJson, LogType.System);
+            AddCallLog("Calling MCP Server - Method: " + methodName + ", Parameters: " + parametersJson, caller, Action.MCPCall);
 
             Task waitMusicTask = Task.Run(async () =>
             {

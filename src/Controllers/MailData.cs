@@ -66,12 +66,12 @@ public class MailData
                     Logging.Log("Init mail address exception: " + ex.Message, LogType.Error);
                 }
 
-                string _port = user.GetMailingData("port");
-                bool isInitialized = int.TryParse(_port, out port);
-                if (!isInitialized)
+                string portText = user.GetMailingData("port");
+                bool isValidPort = int.TryParse(portText, out port);
+                if (!isValidPort)
                 {
                     port = 587;
-                    Logging.Log("Invalid mail client port \"" + _port + "\", using default port \"587\"", LogType.System);
+                    Logging.Log("Invalid mail client port \"" + portText + "\", using default port \"587\"", LogType.System);
                 }
 
             }

@@ -95,7 +95,7 @@ public static class N8NController
 
     public static string GetHistory()
     {
-        var jObject = JSONNode.Parse("[]");
+        var history = JSONNode.Parse("[]");
 
         for (int i = 0; i < dialog.Count; i++)
         {
@@ -115,10 +115,10 @@ public static class N8NController
             }
             jDialogEntry["content"] = dialog[i].Content;
 
-            jObject.Add(jDialogEntry);
+            history.Add(jDialogEntry);
         }
 
-        return jObject.ToString();
+        return history.ToString();
     }
 
 

@@ -368,10 +368,10 @@ public class OutboundCallController
                     HttpResponseMessage response = await httpClient.SendAsync(request);
                     response.EnsureSuccessStatusCode();
 
-                    string callback = await response.Content.ReadAsStringAsync();
-                    Logging.Log("Fetch call data callback: " + callback, LogType.System);
+                    string responseBody = await response.Content.ReadAsStringAsync();
+                    Logging.Log("Fetch call data callback: " + responseBody, LogType.System);
 
-                    JSONNode json = JSONNode.Parse(callback);
+                    JSONNode json = JSONNode.Parse(responseBody);
                     if (json["callees"] != null)
                     {
                         DeleteIntroMessages();

@@ -378,12 +378,12 @@ namespace ai_phone_service.Sip
                 if (via != null && _options.Transport == SipTransport.Udp)
                 {
                     // Only update contact for UDP — TCP/TLS uses fixed connection
-                    var rport = via.ReceivedFromIPAddress;
-                    var rportPort = via.ReceivedFromPort;
-                    if (!string.IsNullOrEmpty(rport) && rportPort > 0)
+                    var receivedAddress = via.ReceivedFromIPAddress;
+                    var receivedPort = via.ReceivedFromPort;
+                    if (!string.IsNullOrEmpty(receivedAddress) && receivedPort > 0)
                     {
-                        _transport.ContactHost = $"{rport}:{rportPort}";
-                        Console.WriteLine($"[SipStack] Contact updated from rport: {rport}:{rportPort}");
+                        _transport.ContactHost = $"{receivedAddress}:{receivedPort}";
+                        Console.WriteLine($"[SipStack] Contact updated from rport: {receivedAddress}:{receivedPort}");
                     }
                 }
                 OnRegistered?.Invoke(uri.ToString());
