@@ -84,8 +84,8 @@ public class AIControllerRealtimeAPI
         this.speedOfSpeech = speedOfSpeech;
         this.transcriptionLanguage = transcriptionLanguage;
 
-        int chunkS = Config.GetChunkSize();
-        if (chunkS > 0) { chunkSize = chunkS; }
+        int configuredChunkSize = Config.GetChunkSize();
+        if (configuredChunkSize > 0) { chunkSize = configuredChunkSize; }
         Logging.Log("Realtime audio chunkSize: " + chunkSize, LogType.System);
         int delay = Config.GetChunkSendDelay();
         if (delay > 0) { chunkSendDelay = delay; Logging.Log("Realtime audio chunkSendDelay: " + chunkSendDelay, 0, LogType.System); }
@@ -494,13 +494,13 @@ public class AIControllerRealtimeAPI
                 // being sent to the API during coversation.
                 sessionInitialized = true;
 
-                string ass = "";
+                string assistantIntro = "";
                 if (phoneAssistantOzeki != null)
                 {
-                    ass = phoneAssistantOzeki.user.getConfigValue("Assistant-Intro");
+                    assistantIntro = phoneAssistantOzeki.user.getConfigValue("Assistant-Intro");
                 }
-                if (string.IsNullOrWhiteSpace(ass)) break;
-                await AppendAssistantMessage(ass);
+                if (string.IsNullOrWhiteSpace(assistantIntro)) break;
+                await AppendAssistantMessage(assistantIntro);
                 
                 break;
             case "input_audio_buffer.speech_started":

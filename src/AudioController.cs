@@ -379,8 +379,8 @@ public class AudioController {
 					Logging.Log("--------------- Speech to Text ---------------", LogType.STT);
 					Logging.Log(recognizedText, LogType.STT);
 					Logging.Log("----------------------------------------------", LogType.STT);
-					long endTime2 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-					Logging.Log("Transcription duration: " + (endTime2 - startTime), LogType.STT);
+					long endTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+					Logging.Log("Transcription duration: " + (endTime - startTime), LogType.STT);
 				}
 			}
 		}
@@ -412,8 +412,8 @@ public class AudioController {
 			outputFilePath = filePath;
 		}
 
-		long endTime2 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-		Logging.Log("Transcription (TTS) duration: " + (endTime2 - startTime) + "ms", LogType.TTS);
+		long endTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+		Logging.Log("Transcription (TTS) duration: " + (endTime - startTime) + "ms", LogType.TTS);
 		return outputFilePath;
 	}
 
@@ -435,8 +435,8 @@ public class AudioController {
 			await ConvertTextToSpeech(text, filePath);
 		}
 
-		long endTime2 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-		Logging.Log("Transcription (TTS) duration: " + (endTime2 - startTime) + "ms", LogType.TTS);
+		long endTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+		Logging.Log("Transcription (TTS) duration: " + (endTime - startTime) + "ms", LogType.TTS);
 	}
 
 	public async Task<string> ConvertTextToSpeechOffline(string text, string savePath = "") {
@@ -659,12 +659,12 @@ public class AudioController {
 
 		httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", openAI_Key);
 
-		var _data = new {
+		var requestData = new {
 			model = "gpt-4o-mini-tts",
 			input = inputText,
 			voice = Config.GetVoice()
 		};
-		var jsonPayload = new StringContent(JsonConvert.SerializeObject(_data), Encoding.UTF8, "application/json");
+		var jsonPayload = new StringContent(JsonConvert.SerializeObject(requestData), Encoding.UTF8, "application/json");
 
 		using HttpResponseMessage response = await httpClient.PostAsync(apiUrl, jsonPayload);
 

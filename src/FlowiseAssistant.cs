@@ -137,14 +137,14 @@ public class FlowiseAssistant : ISoftphoneProgram
 
             softphone = Ozeki.VoIP.SoftPhoneFactory.CreateSoftPhone(5000, 10000, "AI-Phone");
 
-            Ozeki.VoIP.SIPAccount _account = new Ozeki.VoIP.SIPAccount(true, user.getConfigValue("Displayname"), user.getConfigValue("SIP-Benutzername"), user.getConfigValue("SIP-Registername"), user.getConfigValue("SIP-Passwort"), user.getConfigValue("SIP-Server"), SIPPort);
+            Ozeki.VoIP.SIPAccount account = new Ozeki.VoIP.SIPAccount(true, user.getConfigValue("Displayname"), user.getConfigValue("SIP-Benutzername"), user.getConfigValue("SIP-Registername"), user.getConfigValue("SIP-Passwort"), user.getConfigValue("SIP-Server"), SIPPort);
 
             string OutboundProxy = user.GetOutboundProxy();
 
             if (!string.IsNullOrWhiteSpace(OutboundProxy))
             {
                 Logging.Log("Using OutboundProxy: " + OutboundProxy, LogType.System);
-                _account = new Ozeki.VoIP.SIPAccount(true, user.getConfigValue("Displayname"), user.getConfigValue("SIP-Benutzername"), user.getConfigValue("SIP-Registername"), user.getConfigValue("SIP-Passwort"), user.getConfigValue("SIP-Server"), OutboundProxy);
+                account = new Ozeki.VoIP.SIPAccount(true, user.getConfigValue("Displayname"), user.getConfigValue("SIP-Benutzername"), user.getConfigValue("SIP-Registername"), user.getConfigValue("SIP-Passwort"), user.getConfigValue("SIP-Server"), OutboundProxy);
             }
 
             if (useMicrophone)
@@ -161,7 +161,7 @@ public class FlowiseAssistant : ISoftphoneProgram
             connector = new Ozeki.Media.MediaConnector();
 
             Logging.Log("RegisterAccount on Port " + SIPPort.ToString(), LogType.System);
-            RegisterAccount(_account);
+            RegisterAccount(account);
         }
         catch (Exception e)
         {
@@ -622,9 +622,8 @@ public class FlowiseAssistant : ISoftphoneProgram
             if (!string.IsNullOrWhiteSpace(resultText))
             {
                 Logging.AddCallLog(resultText, caller, Action.BotResponseText);
-                string text4 = resultText;
 
-                string audioFilePath = await audioController.ConvertTextToSpeech(text4, aiController, user);
+                string audioFilePath = await audioController.ConvertTextToSpeech(resultText, aiController, user);
 
                 // Check that call is still active
                 if (!IsCallActive()) { return; }

@@ -110,8 +110,8 @@ public static class Tools
 
     public static void AddStatisticCount(string id)
     {
-        int m = GetPrefsNumber(id, 0) + 1;
-        SavePrefsNumber(id, m);
+        int count = GetPrefsNumber(id, 0) + 1;
+        SavePrefsNumber(id, count);
     }
 
     public static void SavePrefs(string id, string value)
@@ -289,9 +289,9 @@ public static class Tools
             {
                 int startIndex = text.IndexOf("[") + 1;
                 int endIndex = text.IndexOf("]", startIndex);
-                string email_p = text.Substring(startIndex, endIndex - startIndex);
-                email = email_p;
-                return email_p.Contains("@");
+                string foundEmail = text.Substring(startIndex, endIndex - startIndex);
+                email = foundEmail;
+                return foundEmail.Contains("@");
             }
         }
         catch (Exception e)
@@ -304,7 +304,6 @@ public static class Tools
 
     public static bool GetMessage(string text, ref string message)
     {
-        bool res = false;
         try
         {
             if (text.IndexOf("{") >= 0 && text.IndexOf("}") >= 0)
@@ -323,7 +322,7 @@ public static class Tools
         {
             Logging.Log(e.Message, LogType.Error);
         }
-        return res;
+        return false;
     }
 
     public static bool GetResult(string text, ref string result, string firstChar, string lastChar)
@@ -660,7 +659,7 @@ public static class Tools
 
     public static double GetAudioRMSInChunk(byte[] data)
     {
-        int snd_len = data.Length / 2;
+        int sampleCount = data.Length / 2;
         Double Sum = 0;
         for (int i = 0; i < data.Length; i += 2)
         {
@@ -669,8 +668,7 @@ public static class Tools
             Sum += sample * sample; // Sum squared samples
         }
         // Calculate RMS:
-        Double RMS = Math.Sqrt(Sum / snd_len); // RMS value
-        return RMS;
+        return Math.Sqrt(Sum / sampleCount); // RMS value
     }
 
     public static byte[] Resample8000to24000Linear(byte[] inputPcm)

@@ -109,20 +109,19 @@ using System.Runtime.CompilerServices;
             double[] embedding = embeddingIn;
             if (embedding.Length == 1536)
             {
-                double highestV = float.MinValue;
-                var res = JObject.Parse("{}");
+                double highestSimilarity = float.MinValue;
+                var bestContent = JObject.Parse("{}");
                 foreach (var item in knowledgeJson["items"])
                 {
-                    var embedding_i = JArray.Parse(item["embedding"].ToString());
-                    var embedding_i2 = embedding_i.ToObject<double[]>();
-                    double similarity = Tools.CalculateSimilarity(embedding, embedding_i2);
-                    if (similarity > highestV)
+                    var itemEmbedding = JArray.Parse(item["embedding"].ToString()).ToObject<double[]>();
+                    double similarity = Tools.CalculateSimilarity(embedding, itemEmbedding);
+                    if (similarity > highestSimilarity)
                     {
-                        highestV = similarity;
-                        res = (JObject)item["content"];
+                        highestSimilarity = similarity;
+                        bestContent = (JObject)item["content"];
                     }
                 }
-                text = text + "\n" + "Informationen zu der Antwort, kannst du hier finden: " + res.ToString();
+                text = text + "\n" + "Informationen zu der Antwort, kannst du hier finden: " + bestContent.ToString();
             }
             return text;
         }

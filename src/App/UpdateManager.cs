@@ -46,7 +46,7 @@ namespace ai_phone_service
 
         public async Task TestUpdateAsync()
         {
-            string heartbeatResponse2 = @"{
+            string heartbeatResponse = @"{
             ""type"":       ""update"",
             ""available"":  ""true"",
             ""version"":    ""1.0.0.114"",
@@ -56,7 +56,7 @@ namespace ai_phone_service
             ""sha256"":     """"
         }";
 
-            var config = SimpleJSON.JSONNode.Parse(heartbeatResponse2);
+            var config = SimpleJSON.JSONNode.Parse(heartbeatResponse);
             Logging.Log("UpdateManager: Running in TEST mode.", LogType.System);
             await ProcessUpdateConfigAsync(config);
         }

@@ -27,10 +27,10 @@ public static class FlowiseAI
                 HttpResponseMessage response = await client.PostAsync(urlString, content);
                 if (response.IsSuccessStatusCode)
                 {
-                    var N = JSONNode.Parse(await response.Content.ReadAsStringAsync());
-                    if (N != null && N["text"] != null)
+                    var responseJson = JSONNode.Parse(await response.Content.ReadAsStringAsync());
+                    if (responseJson != null && responseJson["text"] != null)
                     {
-                        answer = N["text"].Value;
+                        answer = responseJson["text"].Value;
                     }
                 }
                 else

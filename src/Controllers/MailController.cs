@@ -150,8 +150,8 @@ public class MailController
             response.EnsureSuccessStatusCode();
             string responseString = await response.Content.ReadAsStringAsync();
             var doc = JsonSerializer.Deserialize<JsonElement>(responseString);
-            long stopTime1 = DateTime.Now.Ticks / 10000;
-            Logging.Log("Generate email subject duration: " + (stopTime1 - startTime).ToString() + "ms", LogType.System);
+            long stopTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            Logging.Log("Generate email subject duration: " + (stopTime - startTime) + "ms", LogType.System);
 
             string subject = doc.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString()?.Trim() ?? "";
             if (subject.Length > 60)

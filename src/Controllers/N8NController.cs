@@ -63,10 +63,10 @@ public static class N8NController
                 if (response.IsSuccessStatusCode)
                 {
                     string responseText = await response.Content.ReadAsStringAsync();
-                    var N = JSONNode.Parse(responseText);
-                    if (N != null && N["message"] != null)
+                    var responseJson = JSONNode.Parse(responseText);
+                    if (responseJson != null && responseJson["message"] != null)
                     {
-                        answer = N["message"].Value;
+                        answer = responseJson["message"].Value;
                     }
                 }
                 else

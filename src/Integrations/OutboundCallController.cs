@@ -118,9 +118,7 @@ public class OutboundCallController
                 long timestamp = DateTime.Now.Ticks / 10000;
                 if (outboundCallData["lastCallAttemptTimestamp"] != null)
                 {
-                    long lastCallAttemptTimestamp = timestamp;
-                    bool b = long.TryParse(outboundCallData["lastCallAttemptTimestamp"].Value, out lastCallAttemptTimestamp);
-                    if (b) timestamp = lastCallAttemptTimestamp;
+                    if (long.TryParse(outboundCallData["lastCallAttemptTimestamp"].Value, out long lastCallAttemptTimestamp)) timestamp = lastCallAttemptTimestamp;
 
                     diffMilliseconds = DateTime.Now.Ticks / 10000 - timestamp;
                     if (diffMilliseconds < callRetryDelay)
@@ -362,8 +360,7 @@ public class OutboundCallController
                 {
                     request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
-                    var u = new Uri(url);
-                    request.Headers.Host = u.Host;
+                    request.Headers.Host = new Uri(url).Host;
 
                     HttpResponseMessage response = await httpClient.SendAsync(request);
                     response.EnsureSuccessStatusCode();

@@ -159,8 +159,8 @@ namespace ai_phone_service.Sip
             if (response.Header.CSeqMethod == SIPMethodsEnum.INVITE
                 && response.StatusCode >= 200 && response.StatusCode < 300)
             {
-                var rs = response.Header.RecordRoutes;
-                if (rs != null && rs.Length == 0)
+                var recordRoutes = response.Header.RecordRoutes;
+                if (recordRoutes != null && recordRoutes.Length == 0)
                 {
                     response.Header.RecordRoutes = null;
                     Logging.Log(
