@@ -239,11 +239,11 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
                 }
                 else if (transportType == "tls")
                 {
-                    lineConfig.TransportType = Ozeki.Network.TransportType.TLS;
+                    lineConfig.TransportType = Ozeki.Network.TransportType.Tls;
                 }
                 else if (transportType == "stcp")
                 {
-                    lineConfig.TransportType = Ozeki.Network.TransportType.STcp;
+                    lineConfig.TransportType = Ozeki.Network.TransportType.Stcp;
                 }
             }
 
@@ -292,14 +292,13 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             {
                 Logging.Log("Using TURN-Server with authentication: " + turnServer, LogType.System);
                 Ozeki.Network.NatRemoteServer turnServerWithAuth = new Ozeki.Network.NatRemoteServer(turnServer, turnServerUsername, turnServerPassword);
-                Ozeki.Network.NatConfiguration turnConfigWithAuth = new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.Turn);
+                Ozeki.Network.NatConfiguration turnConfigWithAuth = new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.TURN);
                 turnConfigWithAuth.StunServer = turnServerWithAuth;
                 turnConfigWithAuth.AutoDetect = false;
                 return turnConfigWithAuth;
             }
             Logging.Log("Using TURN-Server without authentication: " + turnServer, LogType.System);
-            Ozeki.Network.NatConfiguration turnConfigWithoutAuthentication = new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.Turn, turnServer, false);
-            return turnConfigWithoutAuthentication;
+            return new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.TURN, turnServer, false);
         }
         Logging.Log("No TURN-Server defined", LogType.System);
 
@@ -310,14 +309,13 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             {
                 Logging.Log("Using STUN-Server with authentication: " + stunServer, LogType.System);
                 Ozeki.Network.NatRemoteServer stunServerWithAuth = new Ozeki.Network.NatRemoteServer(stunServer, turnServerUsername, turnServerPassword);
-                Ozeki.Network.NatConfiguration stunConfigWithAuth = new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.Stun);
+                Ozeki.Network.NatConfiguration stunConfigWithAuth = new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.STUN);
                 stunConfigWithAuth.StunServer = stunServerWithAuth;
                 stunConfigWithAuth.AutoDetect = false;
                 return stunConfigWithAuth;
             }
             Logging.Log("Using STUN-Server without authentication: " + stunServer, LogType.System);
-            Ozeki.Network.NatConfiguration stunConfigWithoutAuthentication = new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.Stun, stunServer, false);
-            return stunConfigWithoutAuthentication;
+            return new Ozeki.Network.NatConfiguration(Ozeki.Network.NatTraversalMethod.STUN, stunServer, false);
         }
         Logging.Log("No STUN-Server defined", LogType.System);
         return null;

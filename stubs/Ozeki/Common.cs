@@ -29,7 +29,7 @@ namespace Ozeki.Common
 
 namespace Ozeki.Network
 {
-    public enum NatTraversalMethod { NONE, STUN, TURN, Stun = STUN, Turn = TURN }
+    public enum NatTraversalMethod { NONE, STUN, TURN }
 
     public enum TransportType { Udp, Tcp, Tls, Stcp, TLS = Tls, STcp = Stcp }
 
