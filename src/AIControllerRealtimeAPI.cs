@@ -994,10 +994,10 @@ public class AIControllerRealtimeAPI
             {
                 // Only keep last 40ms
                 var buffer = currentWaveBuffer.Skip(currentWaveBuffer.Count - bytesFor40ms).Take(bytesFor40ms).ToArray();
-                float[] samples = new float[buffer.Length / 2];
+                float[] samples = new float[buffer.Length / WavBytesPerSample];
                 for (int i = 0; i < samples.Length; i++)
                 {
-                    samples[i] = BitConverter.ToInt16(buffer, i * 2) / 32768f;
+                    samples[i] = BitConverter.ToInt16(buffer, i * WavBytesPerSample) / 32768f;
                 }
 
                 // Calculate volume of the 40ms audio piece

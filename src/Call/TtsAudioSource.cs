@@ -40,7 +40,7 @@ namespace ai_phone_service.Sip
 
         public TtsAudioSource()
         {
-            _format = new AudioFormat(AudioCodecsEnum.PCMA, 8, SampleRateHz, 1, null);
+            _format = new AudioFormat(AudioCodecsEnum.PCMA, (int)SDPWellKnownMediaFormatsEnum.PCMA, SampleRateHz, 1, null);
             // A late tick can overlap the next one; ticks run one at a time so samples and frames stay in order.
             _timer = new System.Threading.Timer(_ => { lock (_tickLock) Tick(); }, null, Timeout.Infinite, Timeout.Infinite);
         }
@@ -146,8 +146,8 @@ namespace ai_phone_service.Sip
         {
             var formats = new List<AudioFormat>
             {
-                new AudioFormat(AudioCodecsEnum.PCMA, 8, SampleRateHz, 1),
-                new AudioFormat(AudioCodecsEnum.PCMU, 0, SampleRateHz, 1),
+                new AudioFormat(AudioCodecsEnum.PCMA, (int)SDPWellKnownMediaFormatsEnum.PCMA, SampleRateHz, 1),
+                new AudioFormat(AudioCodecsEnum.PCMU, (int)SDPWellKnownMediaFormatsEnum.PCMU, SampleRateHz, 1),
             };
 
             return _formatFilter != null
@@ -180,11 +180,11 @@ namespace ai_phone_service.Sip
             AudioFormat fmt;
             if (payloadID == (int)SDPWellKnownMediaFormatsEnum.PCMU)
             {
-                fmt = new AudioFormat(AudioCodecsEnum.PCMU, 0, SampleRateHz, 1, null);
+                fmt = new AudioFormat(AudioCodecsEnum.PCMU, (int)SDPWellKnownMediaFormatsEnum.PCMU, SampleRateHz, 1, null);
             }
             else if (payloadID == (int)SDPWellKnownMediaFormatsEnum.PCMA)
             {
-                fmt = new AudioFormat(AudioCodecsEnum.PCMA, 8, SampleRateHz, 1, null);
+                fmt = new AudioFormat(AudioCodecsEnum.PCMA, (int)SDPWellKnownMediaFormatsEnum.PCMA, SampleRateHz, 1, null);
             }
             else
             {
@@ -216,13 +216,13 @@ namespace ai_phone_service.Sip
             // Prefer PCMU if offered/negotiated explicitly.
             if (input.Codec == AudioCodecsEnum.PCMU || input.FormatID == (int)SDPWellKnownMediaFormatsEnum.PCMU)
             {
-                normalized = new AudioFormat(AudioCodecsEnum.PCMU, 0, SampleRateHz, 1, null);
+                normalized = new AudioFormat(AudioCodecsEnum.PCMU, (int)SDPWellKnownMediaFormatsEnum.PCMU, SampleRateHz, 1, null);
                 return true;
             }
 
             if (input.Codec == AudioCodecsEnum.PCMA || input.FormatID == (int)SDPWellKnownMediaFormatsEnum.PCMA)
             {
-                normalized = new AudioFormat(AudioCodecsEnum.PCMA, 8, SampleRateHz, 1, null);
+                normalized = new AudioFormat(AudioCodecsEnum.PCMA, (int)SDPWellKnownMediaFormatsEnum.PCMA, SampleRateHz, 1, null);
                 return true;
             }
 

@@ -132,7 +132,7 @@ public class MailController
         Logging.Log("GenerateMailSubjectAsync ...", LogType.System);
         try
         {
-            long startTime = DateTime.Now.Ticks / 10000;
+            long startTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             var requestBody = new
             {

@@ -67,7 +67,7 @@ public class OutboundCallController
 
             outOfIntervalLogged = false;
             
-            long currentTimestamp = DateTime.Now.Ticks / 10000;
+            long currentTimestamp = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             if ((currentTimestamp - lastUpdateCallDataTimestamp) > updateCallListInterval)
             {
                 JSONNode previousCallData = callData;
@@ -115,19 +115,19 @@ public class OutboundCallController
                 }
 
                 long diffMilliseconds = callRetryDelay;
-                long timestamp = DateTime.Now.Ticks / 10000;
+                long timestamp = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 if (outboundCallData["lastCallAttemptTimestamp"] != null)
                 {
                     if (long.TryParse(outboundCallData["lastCallAttemptTimestamp"].Value, out long lastCallAttemptTimestamp)) timestamp = lastCallAttemptTimestamp;
 
-                    diffMilliseconds = DateTime.Now.Ticks / 10000 - timestamp;
+                    diffMilliseconds = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond - timestamp;
                     if (diffMilliseconds < callRetryDelay)
                     {
                         continue;
                     }
                 }
 
-                outboundCallData["lastCallAttemptTimestamp"] = (DateTime.Now.Ticks / 10000).ToString();
+                outboundCallData["lastCallAttemptTimestamp"] = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond).ToString();
                 int attempt = outboundCallData["callCount"] == null ? 1 : outboundCallData["callCount"].AsInt + 1;
                 outboundCallData["callCount"] = attempt.ToString();
                 Logging.Log("--------------- Outbound Call Start --------------- ", LogType.System);
@@ -373,7 +373,7 @@ public class OutboundCallController
                     {
                         DeleteIntroMessages();
 
-                        lastUpdateCallDataTimestamp = DateTime.Now.Ticks / 10000;
+                        lastUpdateCallDataTimestamp = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
                         maxCallRetries = json["maxCallRetries"] != null ? json["maxCallRetries"].AsInt : 3;
                         callRetryDelay = json["callRetryDelay"] != null ? json["callRetryDelay"].AsInt * 1000 : 300000;
@@ -409,7 +409,7 @@ public class OutboundCallController
 
             JSONNode callData = JSONNode.Parse(File.ReadAllText(callDataFilePath));
 
-            lastUpdateCallDataTimestamp = DateTime.Now.Ticks / 10000;
+            lastUpdateCallDataTimestamp = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             maxCallRetries = callData["maxCallRetries"] != null ? callData["maxCallRetries"].AsInt : 3;
             callRetryDelay = callData["callRetryDelay"] != null ? callData["callRetryDelay"].AsInt * 1000 : 300000;

@@ -150,7 +150,7 @@ namespace ai_phone_service.Sip
         {
             switch (payloadID)
             {
-                case 0:
+                case (int)SIPSorcery.Net.SDPWellKnownMediaFormatsEnum.PCMU:
                     _format = new AudioFormat(
                         SIPSorceryMedia.Abstractions.AudioCodecsEnum.PCMU,
                         (int)SIPSorcery.Net.SDPWellKnownMediaFormatsEnum.PCMU,
@@ -159,7 +159,7 @@ namespace ai_phone_service.Sip
                     format = _format;
                     return true;
 
-                case 8:
+                case (int)SIPSorcery.Net.SDPWellKnownMediaFormatsEnum.PCMA:
                     _format = new AudioFormat(
                         SIPSorceryMedia.Abstractions.AudioCodecsEnum.PCMA,
                         (int)SIPSorcery.Net.SDPWellKnownMediaFormatsEnum.PCMA,
@@ -199,7 +199,7 @@ namespace ai_phone_service.Sip
 
         private AudioFormat GetFormatForPayload(int payloadID)
         {
-            if (payloadID == 0)
+            if (payloadID == (int)SIPSorcery.Net.SDPWellKnownMediaFormatsEnum.PCMU)
             {
                 _format = new AudioFormat(
                     SIPSorceryMedia.Abstractions.AudioCodecsEnum.PCMU,
@@ -210,7 +210,7 @@ namespace ai_phone_service.Sip
 
                 return _format;
             }
-            else if (payloadID == 8)
+            else if (payloadID == (int)SIPSorcery.Net.SDPWellKnownMediaFormatsEnum.PCMA)
             {
                 _format = new AudioFormat(
                     SIPSorceryMedia.Abstractions.AudioCodecsEnum.PCMA,
