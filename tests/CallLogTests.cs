@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>J9: the call log of a call, sent to the backend (with the status logs) when web log is on, else saved.</summary>
+/// <summary>The call log of a call, sent to the backend (with the status logs) when web log is on, else saved.</summary>
 [Collection("Program")]
 public class CallLogTests
 {

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>J2 intro, J3 classic conversation, J4 Flowise assistant: calls placed in the calls folder, answers read back.</summary>
+/// <summary>Intro, classic conversation, Flowise assistant: calls placed in the calls folder, answers read back.</summary>
 [Collection("Program")]
 public class ConversationTests
 {

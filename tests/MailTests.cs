@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>J7: a message for an address or a listed number is mailed through the SMTP stand-in.</summary>
+/// <summary>A message for an address or a listed number is mailed through the SMTP stand-in.</summary>
 [Collection("Program")]
 public class MailTests
 {

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>J5 realtime conversation and J8 MCP tools, through PhoneAssistantOzekiRealtimeAPI and the Realtime API stand-in.</summary>
+/// <summary>Realtime conversation and MCP tools, through PhoneAssistantOzekiRealtimeAPI and the Realtime API stand-in.</summary>
 [Collection("Program")]
 public class RealtimeTests
 {

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>J1: the program is chosen from the user data, registers its line, and refuses user data it cannot use.</summary>
+/// <summary>The program is chosen from the user data, registers its line, and refuses user data it cannot use.</summary>
 [Collection("Program")]
 public class StartTests
 {

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>J6: blind and attended transfers to the number the assistant names, mapped by "Forward-Numbers".</summary>
+/// <summary>Blind and attended transfers to the number the assistant names, mapped by "Forward-Numbers".</summary>
 [Collection("Program")]
 public class TransferTests
 {

@@ -3,7 +3,7 @@ using System.Text;
 using Xunit;
 
 /// <summary>
-/// J1 watchdog, on the program started as its own process (from a copy of the built files, with install files
+/// The watchdog, on the program started as its own process (from a copy of the built files, with install files
 /// of its own): a program whose line did not register is disposed and loaded again each minute, a registered one
 /// is left alone. It runs beside the other tests, in a collection of its own.
 /// </summary>
