@@ -583,14 +583,12 @@ public class AIControllerRealtimeAPI
 
     private async Task SendSessionUpdate()
     {
-        var instructions = prompt;
-
         var sessionUpdateRequest = new JObject
         {
             { "type", "session.update" },
             { "session", new JObject
                 {
-                    { "instructions", instructions },
+                    { "instructions", prompt },
                     { "turn_detection", new JObject { { "type", "server_vad" }, { "interrupt_response", true }, { "silence_duration_ms", 800 }, { "threshold", 0.7f } } },
                     { "voice", Config.GetVoice() },
                     { "temperature", temperature },
@@ -713,7 +711,7 @@ public class AIControllerRealtimeAPI
     {
         try
         {
-            Logging.Log("Function JSON: " + json?.ToString(), LogType.System);
+            Logging.Log("Function JSON: " + json, LogType.System);
             string name = json["name"]?.ToString();
             string callId = json["call_id"]?.ToString();
             string argumentsStr = json["arguments"]?.ToString();
@@ -1162,9 +1160,7 @@ public class AIControllerRealtimeAPI
             byte[] audioOutputBytes = Convert.FromBase64String(base64);
 
             // Changes sample rate from default 24000Hz to [streamSamplesPerSec]
-			int srcRate = WavSampleRate;
-			int dstRate = streamSamplesPerSec;
-			audioOutputBytes = Tools.ChangeSampleRate(audioOutputBytes, srcRate, dstRate);
+			audioOutputBytes = Tools.ChangeSampleRate(audioOutputBytes, WavSampleRate, streamSamplesPerSec);
 			
 			if (saveAudio == true)
 			{
@@ -1222,8 +1218,7 @@ public class AIControllerRealtimeAPI
 					byte[] seg = outputAudioQueue.Dequeue();
 					bytesList.AddRange(seg);
                 }
-				var bytes = bytesList.ToArray();
-				byteCount = bytes.Length;
+				byteCount = bytesList.Count;
 			}
 			else
 			{

@@ -400,16 +400,13 @@ public class AudioController {
 
 		if(Config.useOfflineTTS && string.IsNullOrWhiteSpace(localAiUrl) == false) {
 			// Offline-Text zu Sprache über LocalAI
-			string filePath = await ConvertTextToSpeechOffline(text);
-			outputFilePath = filePath;
+			outputFilePath = await ConvertTextToSpeechOffline(text);
 		}
 		else if(ttsService == "openAI") {
-			string filePath = await openAI.ConvertTextToSpeech(text, user.GetSpeechResponseFormat());
-			outputFilePath = filePath;
+			outputFilePath = await openAI.ConvertTextToSpeech(text, user.GetSpeechResponseFormat());
 		}
 		else {
-			string filePath = await ConvertTextToSpeech(text);
-			outputFilePath = filePath;
+			outputFilePath = await ConvertTextToSpeech(text);
 		}
 
 		long endTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
@@ -461,10 +458,7 @@ public class AudioController {
 	public async Task<string> ConvertTextToSpeech(string text) {
 		var filePath = System.IO.Path.Combine(Tools.applicationDataPath, string.Format("audio/response-{0}.wav", DateTime.Now.ToString("dd-MM-yyyy_HH-mm-ss-fff")));
 		
-		var path = await ConvertTextToSpeech(text, filePath);
-		filePath = path;
-
-		return filePath;
+		return await ConvertTextToSpeech(text, filePath);
 	}
 
 	public async Task<string> ConvertTextToSpeech(string text, string filePath) {

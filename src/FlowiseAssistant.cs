@@ -610,11 +610,7 @@ public class FlowiseAssistant : ISoftphoneProgram
     {
         try
         {
-            string resultText = "";
-
-            var response = await FlowiseAI.SendRequest(text, this.sessionId, "");
-
-            resultText = response;
+            string resultText = await FlowiseAI.SendRequest(text, this.sessionId, "");
 
             // Check that call is still active
             if (!IsCallActive()) { return; }
@@ -790,15 +786,15 @@ public class FlowiseAssistant : ISoftphoneProgram
 
         if (TTSService == "openAI")
         {
-            newFilePath = Path.Combine(new string[] { dirName + "/Nova/" + fileName + ".mp3" });
+            newFilePath = dirName + "/Nova/" + fileName + ".mp3";
         }
         else if (!audioController.convertWavToMP3)
         {
-            newFilePath = Path.Combine(new string[] { dirName + "/KatjaWAV/" + fileName + ".wav" });
+            newFilePath = dirName + "/KatjaWAV/" + fileName + ".wav";
         }
         else
         {
-            newFilePath = Path.Combine(new string[] { dirName + "/KatjaMP3/" + fileName + ".mp3" });
+            newFilePath = dirName + "/KatjaMP3/" + fileName + ".mp3";
         }
 
         if (File.Exists(newFilePath)) { return newFilePath; }

@@ -310,8 +310,7 @@ public static class Tools
             {
                 int startIndex = text.IndexOf("{") + 1;
                 int endIndex = text.IndexOf("}", startIndex);
-                string newMessage = text.Substring(startIndex, endIndex - startIndex);
-                message = newMessage;
+                message = text.Substring(startIndex, endIndex - startIndex);
                 if (string.IsNullOrWhiteSpace(message) == false)
                 {
                     return true;
@@ -333,8 +332,7 @@ public static class Tools
             {
                 int startIndex = text.IndexOf(firstChar) + 1;
                 int endIndex = text.IndexOf(lastChar, startIndex);
-                string newMessage = text.Substring(startIndex, endIndex - startIndex);
-                result = newMessage;
+                result = text.Substring(startIndex, endIndex - startIndex);
                 return true;
             }
         }
@@ -359,9 +357,7 @@ public static class Tools
         {
             string pattern = $@"\{startTag}[^{endTag}]*\{endTag}";
 
-            string result = Regex.Replace(message, pattern, "");
-
-            return result;
+            return Regex.Replace(message, pattern, "");
         }
         catch (Exception e)
         {
@@ -470,8 +466,7 @@ public static class Tools
         using var sha256Hash = System.Security.Cryptography.SHA256.Create();
         var key = sha256Hash.ComputeHash(passwordBytes);
         var iv = new byte[AesBlockByteSize]; // Empty initialization vector for simplicity
-        var decryptedText = DecryptString(encryptedText, key, iv);
-        return decryptedText;
+        return DecryptString(encryptedText, key, iv);
     }
 
     public static string EncryptString(string plainText, byte[] key, byte[] iv)
@@ -490,8 +485,7 @@ public static class Tools
         byte[] array = memoryStream.ToArray();
         memoryStream.Close();
         cryptoStream.Close();
-        string result = Convert.ToBase64String(array, 0, array.Length);
-        return result;
+        return Convert.ToBase64String(array, 0, array.Length);
     }
 
     public static string DecryptString(string cipherText, byte[] key, byte[] iv)
@@ -647,8 +641,7 @@ public static class Tools
     {
         try
         {
-            string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
-            return version;
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
         catch (Exception e)
         {
@@ -871,7 +864,6 @@ public static class Tools
 
     public static string ExtractHeaderValue(StringBuilder message, string headerName)
     {
-        var result = "";
         var lines = message.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
 
         foreach (var line in lines)
@@ -882,7 +874,7 @@ public static class Tools
             }
         }
 
-        return result;
+        return "";
     }
 
     public static string ExtractPhoneNumber(StringBuilder message)

@@ -153,7 +153,7 @@ namespace ai_phone_service
 
                     response.EnsureSuccessStatusCode();
 
-                    string content = $"{await response.Content.ReadAsStringAsync()}";
+                    string content = await response.Content.ReadAsStringAsync();
 
                     var userData = SimpleJSON.JSONNode.ParseAndPopulateConfig(content);
 

@@ -105,8 +105,7 @@ using System.Runtime.CompilerServices;
 
         public async Task<string> AddKnowledge(string text)
         {
-            var embeddingIn = await CreateEmbeddings(text);
-            double[] embedding = embeddingIn;
+            double[] embedding = await CreateEmbeddings(text);
             if (embedding.Length == 1536)
             {
                 double highestSimilarity = float.MinValue;
@@ -454,8 +453,7 @@ using System.Runtime.CompilerServices;
             }
             Logging.Log("Convert speech to text ...", LogType.System);
             long startTime = (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
-            string result = "";
-            result = await ConvertSpeechToTextOnline(path);
+            string result = await ConvertSpeechToTextOnline(path);
             Logging.Log("--------------- Speech to Text ---------------", LogType.STT);
             Logging.Log(result, LogType.STT);
             Logging.Log("----------------------------------------------", LogType.STT);

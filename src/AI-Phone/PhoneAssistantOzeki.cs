@@ -230,8 +230,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                 return natConfigWithUserName;
             } else {
                 Logging.Log("Using TURN-Server without authentication: " + turnServer, LogType.System);
-                NatConfiguration natConfig2 = new NatConfiguration(NatTraversalMethod.TURN, turnServer, false);
-                return natConfig2;
+                return new NatConfiguration(NatTraversalMethod.TURN, turnServer, false);
             } 
         } else {
             Logging.Log("No TURN-Server defined", LogType.System);
@@ -248,8 +247,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                 return stunNatConfigWithUserName;
             } else {
                 Logging.Log("Using STUN-Server without authentication: " + stunServer, LogType.System);
-                NatConfiguration natConfig = new NatConfiguration(NatTraversalMethod.STUN, stunServer, false);
-                return natConfig;
+                return new NatConfiguration(NatTraversalMethod.STUN, stunServer, false);
             } 
         } else {
             Logging.Log("No STUN-Server defined", LogType.System);
@@ -267,7 +265,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                 $"Please check that you are using the correct SIP credentials.", LogType.Error);
             Logging.Log(e.StatusCode + " " + e.State.ToString(), LogType.Error);
             Logging.Log(e.ReasonPhrase, LogType.Error);
-            Logging.Log("" + e.Error.ToString(), LogType.Error);
+            Logging.Log(e.Error.ToString(), LogType.Error);
         } else if (e.State == RegState.RegistrationSucceeded) {
             Logging.Log($"Registration succeeded - Online!", LogType.System);
             if (user.config["SIP-Number"] != null && !string.IsNullOrWhiteSpace(user.config["SIP-Number"].Value)) {
@@ -841,7 +839,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
                 } else if (isValidMail && hasValidForwardNumber) {
                     await SendMessageToNumber(mailMessage, forwardNumber);
                 } else if (hasValidForwardNumber) { /* Forward here */
-                    await TransferCall(forwardNumber.ToString());
+                    await TransferCall(forwardNumber);
                 } else {
                     Logging.Log("Listening ...", LogType.System);
                 }
@@ -1210,8 +1208,7 @@ public class PhoneAssistantOzeki : ISoftphoneProgram {
         if (fileList.Count > 0) {
             Random random = new Random();
             int index = random.Next(fileList.Count);
-            string randomFile = fileList[index];
-            return randomFile;
+            return fileList[index];
         }
 
         return filePath;

@@ -276,7 +276,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         }
         catch (Exception ex)
         {
-            Logging.Log("Error during SIP registration: " + ex?.ToString(), LogType.Error);
+            Logging.Log("Error during SIP registration: " + ex, LogType.Error);
         }
     }
 
@@ -397,8 +397,8 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             Logging.Log("CallerID: " + call.DialInfo.CallerID, LogType.System);
             Logging.Log("CallerDisplay: " + call.DialInfo.CallerDisplay, LogType.System);
             Logging.Log("DialedString: " + call.DialInfo.DialedString, LogType.System);
-            Logging.Log("SIPDialed: " + call.DialInfo.SIPDialed?.ToString(), LogType.System);
-            Logging.Log("SIPCallerID: " + call.DialInfo.SIPCallerID?.ToString(), LogType.System);
+            Logging.Log("SIPDialed: " + call.DialInfo.SIPDialed, LogType.System);
+            Logging.Log("SIPCallerID: " + call.DialInfo.SIPCallerID, LogType.System);
             Logging.Log("----------------------------------------", LogType.System);
         }
         catch (Exception ex)
@@ -511,8 +511,8 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         connector.Connect(phoneCallAudioReceiver, recorder);
         recorder.Start();
 
-        mediaSender.AttachToCall((IOzPhoneCall)this.call);
-        phoneCallAudioReceiver.AttachToCall((IOzPhoneCall)this.call);
+        mediaSender.AttachToCall(this.call);
+        phoneCallAudioReceiver.AttachToCall(this.call);
         audioStreamer = new SimpleAudioStreamer(mediaSender);
 
         StartRealtimeAPIAsync();
@@ -602,7 +602,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             else if (hasNumber)
             {
                 aiController.PauseRealtimeAPI();
-                TransferCall(number.ToString());
+                TransferCall(number);
             }
             else
             {
@@ -838,10 +838,8 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
             {
                 if (e.State == CallState.Cancelled || e.State == CallState.Redirected || e.State == CallState.Missed || e.State == CallState.Error)
                 {
-                    var error = e.Error;
-                    Logging.Log("e.Error" + e.Error.ToString(), LogType.Error);
-                    var statusCode = e.StatusCode;
-                    Logging.Log("e.StatusCode" + e.StatusCode.ToString(), LogType.Error);
+                    Logging.Log("e.Error" + e.Error, LogType.Error);
+                    Logging.Log("e.StatusCode" + e.StatusCode, LogType.Error);
                     if (e.Reason != null)
                     {
                         Logging.Log("e.Reason" + e.Reason, LogType.Error);
@@ -1078,8 +1076,7 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
         {
             Random random = new Random();
             int randomIndex = random.Next(filePaths.Count);
-            string randomFilePath = filePaths[randomIndex];
-            return randomFilePath;
+            return filePaths[randomIndex];
         }
         else
         {
@@ -1707,20 +1704,16 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 
         if (user.GetTransferType() == "AttendedTransfer")
         {
-            result = await AttendedTransferThroughTools(forwardNumber);
-            return result;
+            return await AttendedTransferThroughTools(forwardNumber);
         }
         else
         {
-            result = await BlindTransferThroughTools(forwardNumber);
-            return result;
+            return await BlindTransferThroughTools(forwardNumber);
         }
     }
 
     private async Task<bool> AttendedTransferThroughTools(string destination)
     {
-        bool result = false;
-
         Tools.AddStatisticCount("AttendedTransferReachCount");
         Logging.Log("AttendedTransfer " + destination, 0, LogType.System);
         await Task.Delay(300);
@@ -1768,7 +1761,6 @@ public class PhoneAssistantOzekiRealtimeAPI : ISoftphoneProgram
 
     public async Task<bool> BlindTransferThroughTools(string destination)
     {
-        bool result = false;
         Logging.Log("BlindTransfer " + destination, 0, LogType.System);
         await Task.Delay(300);
         await PlayWaitAudio(true);

@@ -63,8 +63,7 @@ public class MailController
 
             if (generateEmailSubject && string.IsNullOrWhiteSpace(effectiveSubject) && mailData.user != null)
             {
-                string generated = await GenerateMailSubjectAsync(mailData.message, mailData.user);
-                effectiveSubject = generated;
+                effectiveSubject = await GenerateMailSubjectAsync(mailData.message, mailData.user);
             }
 
             email.Subject = string.IsNullOrWhiteSpace(effectiveSubject) ? mailData.GetMailSubject() : effectiveSubject;

@@ -43,8 +43,6 @@ public static class N8NController
                 apiUrl = targetURL;
             }
 
-            var urlString = apiUrl;
-
             var data = new N8nSimpleRequest
             {
                 sessionId = sessionId,
@@ -58,7 +56,7 @@ public static class N8NController
 
             using (HttpClient client = new HttpClient())
             {
-                HttpResponseMessage response = await client.PostAsync(urlString, content);
+                HttpResponseMessage response = await client.PostAsync(apiUrl, content);
 
                 if (response.IsSuccessStatusCode)
                 {

@@ -186,7 +186,7 @@ public class OutboundCallController
                             if (!IsCallActive())
                             {
                                 Logging.Log("Call not active, hangUp", outboundSessionId, LogType.System);
-                                int result = sdkLib.hangUp(outboundSessionId);
+                                sdkLib.hangUp(outboundSessionId);
                                 break;
                             }
                         }
@@ -215,7 +215,7 @@ public class OutboundCallController
                     if (phoneAssistant != null)
                     {
                         Logging.Log("hangUp call", outboundSessionId, LogType.System);
-                        int result = sdkLib.hangUp(outboundSessionId);
+                        sdkLib.hangUp(outboundSessionId);
 
                         Session searchedSession = phoneAssistant.GetSession(outboundSessionId);
                         if (searchedSession != null) phoneAssistant.RemoveSession(searchedSession);
@@ -223,7 +223,7 @@ public class OutboundCallController
                     else if (phoneAssistantRealtimeAPI != null)
                     {
                         Logging.Log("hangUp call", outboundSessionId, LogType.System);
-                        int result = sdkLib.hangUp(outboundSessionId);
+                        sdkLib.hangUp(outboundSessionId);
 
                         SessionRealtimeAPI searchedSession = phoneAssistantRealtimeAPI.GetSession(outboundSessionId);
                         if (searchedSession != null) phoneAssistantRealtimeAPI.RemoveSession(searchedSession);
@@ -394,8 +394,7 @@ public class OutboundCallController
             Logging.Log(ex.Message, LogType.Error);
         }
         
-        JSONNode localData = await GetLocalCallData();
-        return localData;
+        return await GetLocalCallData();
     }
 
     public async Task<JSONNode> GetLocalCallData()
@@ -436,14 +435,12 @@ public class OutboundCallController
 
         string username = GetUsername(dataNode);
         string id = dataNode["id"] == null ? Guid.NewGuid().ToString() : dataNode["id"].Value;
-        dataNode["id"] = id.ToString();
+        dataNode["id"] = id;
 
         string pattern = "[^a-zA-Z]";
         string cleanUsername = Regex.Replace(username, pattern, "_");
 
-        string introMessageFilePath = Path.Combine(Tools.applicationDataPath, "introMessage", "introMessage_" + cleanUsername + "_" + id + ".mp3");
-
-        return introMessageFilePath;
+        return Path.Combine(Tools.applicationDataPath, "introMessage", "introMessage_" + cleanUsername + "_" + id + ".mp3");
     }
 
     public void DeleteIntroMessages()

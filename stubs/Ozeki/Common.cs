@@ -31,7 +31,7 @@ namespace Ozeki.Network
 {
     public enum NatTraversalMethod { NONE, STUN, TURN }
 
-    public enum TransportType { Udp, Tcp, Tls, Stcp, TLS = Tls, STcp = Stcp }
+    public enum TransportType { Udp, Tcp, Tls, Stcp }
 
     public class NatRemoteServer
     {
